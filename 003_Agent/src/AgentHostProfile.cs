@@ -37,9 +37,9 @@ public static class AgentHostProfile
         var vaultProtection = DescribeVaultProtection(vault);
         return AgentHostProfilePolicy.Normalise(new AgentHostProfileDescriptor(
             OperatingSystem: DescribeOperatingSystem(ReadOsRelease(), RuntimeInformation.OSDescription),
-            VaultProtection: vaultProtection,
+            VaultProtectionLevel: vaultProtection,
             VaultAnchor: ReadAnchor(vault),
-            Capabilities: VaultProtectionCapabilityProbe.Probe(vaultProtection),
+            VaultProtectionCapable: VaultProtectionCapabilityProbe.Probe(vaultProtection),
             transportTrialPending));
     }
 

@@ -39,7 +39,7 @@ if (args is ["--describe-package"])
 
 // One-shot commands run before any configuration is loaded or validated, so an enrollment run does
 // not need an Agent section that would already pass validation.
-if (await AgentCommandLine.TryRunAsync(args))
+if (await AgentCommandLine.TryRunAsync(args, CancellationToken.None))
 {
     return; // se resolvió como comando one-shot (inscripción) sin arrancar el worker
 }

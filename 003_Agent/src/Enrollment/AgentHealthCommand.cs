@@ -17,7 +17,7 @@ public sealed class SignalRAgentHealthClient : IAgentHealthClient
         // await using disposes in reverse order: the hub connection closes before the transport
         // session it runs through.
         await using var transport = await AgentTransportSessionFactory.OpenAsync(options, identity, _loggerFactory, ct);
-        var connection = AgentHubConnectionFactory.Create(options.HubUrl, identity, transport.Proxy, developmentMode: false, options.DevTrustServerCertificate);
+        var connection = AgentHubConnectionFactory.Create(options.HubUrl, identity, transport.Proxy, automaticReconnect: false, options.DevTrustServerCertificate);
         await using var _ = connection;
         await connection.StartAsync(ct);
         // The gateway replies with the agent id it authenticated from the client certificate.
