@@ -36,7 +36,8 @@ public sealed record ReprofilePackageCommand(string PackageUrl, string Sha256) :
 
 public sealed record EnumerateVmsCommand(string TypeCode, string ConnectionName) : AgentCommand;
 
-public sealed record PublishHttpChallengeCommand(string Token, string KeyAuthorization) : AgentCommand;
+/// <summary>WebRoot: raíz absoluta que sirve el sitio; el archivo queda en &lt;WebRoot&gt;/.well-known/acme-challenge/&lt;Token&gt;.</summary>
+public sealed record PublishHttpChallengeCommand(string Token, string KeyAuthorization, string WebRoot) : AgentCommand;
 
 public sealed record SetTransportCommand(string Mode, string? RelayUrl, string? TlsPinSha256) : AgentCommand;
 
