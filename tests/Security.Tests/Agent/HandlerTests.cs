@@ -12,7 +12,7 @@ using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts.Models;
 using Xunit;
 
-namespace Security.Tests.Agent;
+namespace Security.Tests;
 
 public sealed class HandlerTests : IDisposable
 {
