@@ -1,5 +1,6 @@
 using Agent.Handlers;
 using ControlPlane.Core.Commands;
+using ControlPlane.Core.Contracts;
 
 namespace Agent;
 
