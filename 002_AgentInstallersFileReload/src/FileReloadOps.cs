@@ -41,7 +41,7 @@ public sealed class FileReloadOps : IFileReloadOps
         // A missing file yields null rather than throwing, so a first deployment records "no
         // previous certificate" and rollback can later compare against null.
         if (!File.Exists(certPath)) return null;
-        using var cert = X509Certificate2.CreateFromPemFile(certPath);
+        using var cert = X509Certificate2.CreateFromPem(File.ReadAllText(certPath));
         // The hash covers the DER bytes, not the PEM text, so it matches the thumbprint computed
         // from the served certificate in GetServedThumbprintAsync.
         return Convert.ToHexString(SHA256.HashData(cert.RawData));
