@@ -10,7 +10,7 @@ namespace Agent.Crypto;
 /// </summary>
 public sealed class AesGcmFileSecretStore : ISecretStore
 {
-    private const string RefPrefix = "agent-vault://";
+    internal const string RefPrefix = "agent-vault://";
     private const string MasterKeyName = ".master-key";
     private const byte FormatVersion = 1;
     private const int KeySize = 32;
@@ -52,7 +52,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
     /// Hashing the name keeps path separators and ".." out of the file name; for example
     /// "api-token" always maps to "named-" plus 64 uppercase hex digits.
     /// </summary>
-    private static string NamedFile(string name) =>
+    internal static string NamedFile(string name) =>
         "named-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name)));
 
     private void Protect(string fileName, string value)
@@ -181,7 +181,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
         File.SetUnixFileMode(vaultDirectory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
-    private static void WriteNewRestrictedFile(string path, byte[] contents)
+    internal static void WriteNewRestrictedFile(string path, byte[] contents)
     {
         using var file = OpenNewRestrictedFile(path);
         file.Write(contents);

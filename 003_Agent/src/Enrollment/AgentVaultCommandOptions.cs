@@ -1,3 +1,5 @@
+using ControlPlane.Core.Security;
+
 namespace Agent.Enrollment {
     /// <summary>
     /// Validates the exact vault-maintenance command line. Erasing the local vault is deliberately a subcommand rather than a startup flag.
