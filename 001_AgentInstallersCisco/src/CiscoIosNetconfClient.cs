@@ -37,7 +37,7 @@ public sealed class CiscoIosNetconfClient : ICiscoIosNetconfClient
 
             var doc = new XmlDocument();
             doc.LoadXml(
-                "<rpc xmlns=\"urn:ietf:params:xml:ns:netconf:base:1.0\">" +
+                "<rpc message-id=\"1\" xmlns=\"urn:ietf:params:xml:ns:netconf:base:1.0\">" +
                   "<edit-config><target><running/></target>" +
                     "<config><cli-config-data-block xmlns=\"http://cisco.com/ns/yang/ned/ios\">" +
                       System.Security.SecurityElement.Escape(cli.ToString()) +
