@@ -6,6 +6,11 @@ var served = new ServedCertificates();
 builder.Services.AddSingleton(served);
 builder.WebHost.ConfigureKestrel(k => served.Listen(k, builder.Configuration));
 var app = builder.Build();
+app.Use(async (ctx, next) =>
+{
+    await next();
+    Console.WriteLine($"{ctx.Request.Method} {ctx.Request.Path} -> {ctx.Response.StatusCode}");
+});
 
 app.MapF5();
 app.MapNetScaler();
