@@ -10,5 +10,8 @@ var app = builder.Build();
 app.MapF5();
 app.MapNetScaler();
 app.MapPaloAlto();
+app.MapAwsAcm();
+app.MapDigitalOcean();
+app.MapKubernetes();
 
 app.Run();
