@@ -15,5 +15,8 @@ app.Use(async (ctx, next) =>
 app.MapF5();
 app.MapNetScaler();
 app.MapPaloAlto();
+app.MapAwsAcm();
+app.MapDigitalOcean();
+app.MapKubernetes();
 
 app.Run();
