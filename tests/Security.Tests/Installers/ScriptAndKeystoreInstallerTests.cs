@@ -1,0 +1,150 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Agent.Installers.Generic;
+using Agent.Installers.Oracle;
+using Agent.Installers.Tomcat;
+using ControlPlane.Core.Contracts;
+using ControlPlane.Core.Contracts.Models;
+using Xunit;
+
+namespace Security.Tests.Installers;
+
+/// <summary>
+/// Generic, Tomcat and Oracle deploys through their real ops against a local openssl s_server that
+/// the reload step restarts: a first deploy that verifies, then one that fails verify and is rolled back.
+/// </summary>
+public sealed class ScriptAndKeystoreInstallerTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("clm-fam3-").FullName;
+    private readonly int _port = FreePort();
+    private readonly Vault _vault = new();
+
+    public ScriptAndKeystoreInstallerTests()
+    {
+        // restart.sh PEM: stops the server it started before (waiting until the port stops answering),
+        // serves PEM (cert + key) and waits until it answers.
+        File.WriteAllText(Path.Combine(_dir, "restart.sh"), $$"""
+            d=$(dirname "$0")
+            up() { openssl s_client -connect localhost:{{_port}} </dev/null >/dev/null 2>&1; }
+            if [ -f "$d/srv.pid" ]; then kill "$(cat "$d/srv.pid")"; for i in $(seq 100); do up || break; sleep 0.05; done; fi
+            openssl s_server -quiet -accept localhost:{{_port}} -cert "$1" -key "$1" >/dev/null 2>&1 </dev/null &
+            echo $! > "$d/srv.pid"
+            for i in $(seq 100); do up && exit 0; sleep 0.05; done
+            exit 1
+            """);
+    }
+
+    public void Dispose()
+    {
+        var pidFile = Path.Combine(_dir, "srv.pid");
+        if (File.Exists(pidFile)) try { System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(pidFile).Trim())).Kill(); } catch (ArgumentException) { }
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Generic_script_deploys_and_rolls_back_through_its_exit_codes()
+    {
+        File.WriteAllText(Path.Combine(_dir, "deploy.sh"), """
+            set -e
+            d=$1
+            case "$DORLAVEX_ACTION" in
+              install) if [ -f "$d/live.pem" ]; then cp "$d/live.pem" "$d/live.pem.bak"; fi; cat "$DORLAVEX_CERT_FILE" "$DORLAVEX_KEY_FILE" > "$d/live.pem" ;;
+              reload) sh "$d/restart.sh" "$d/live.pem" ;;
+              rollback) cp "$d/live.pem.bak" "$d/live.pem"; sh "$d/restart.sh" "$d/live.pem" ;;
+              *) exit 3 ;;
+            esac
+            """);
+        _vault.Put("generic-conn:web", $$"""{"command":"/bin/sh","args":["{{_dir}}/deploy.sh","{{_dir}}"]}""");
+        var inst = new GenericScriptTargetInstaller(new GenericScriptOps(), _vault);
+        var old = await DeployThenFailAsync(inst);
+        Assert.Equal(old, Thumb(Path.Combine(_dir, "live.pem")));
+        _vault.Put("generic-conn:web", """{"command":"/bin/false","args":[]}""");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => inst.ReloadAsync(Binding("Generic"), default));
+    }
+
+    [Fact]
+    public async Task Tomcat_keystore_is_replaced_and_put_back_on_failed_verify()
+    {
+        var ks = Path.Combine(_dir, "keystore.p12");
+        _vault.Put("tomcat-conn:web", $$"""{"KeystorePath":"{{ks}}","KeystorePassword":"changeit","ReloadCommand":"openssl pkcs12 -in {{ks}} -passin pass:changeit -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""");
+        var inst = new TomcatTargetInstaller(new TomcatKeystoreOps(), _vault);
+        var old = await DeployThenFailAsync(inst);
+        Assert.Equal(old, new TomcatKeystoreOps().ReadThumbprint(ks, "changeit"));
+        Assert.True(await inst.IsRollbackStateRestoredAsync(Binding("Tomcat"), new InstallBackup("tomcat:web", old), default));
+    }
+
+    [Fact]
+    public async Task Oracle_wallet_is_replaced_and_put_back_on_failed_verify()
+    {
+        var wallet = Path.Combine(_dir, "ewallet.p12");
+        _vault.Put("oracle-conn:web", $$"""{"walletPath":"{{_dir}}","reloadCommand":"openssl pkcs12 -in {{wallet}} -passin pass: -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""");
+        var inst = new OracleWalletTargetInstaller(new OracleWalletOps(), _vault);
+        var old = await DeployThenFailAsync(inst);
+        Assert.Equal(old, new OracleWalletOps().ReadThumbprint(wallet, ""));
+        Assert.True(await inst.IsRollbackStateRestoredAsync(Binding("Oracle"), new InstallBackup("oracle:web", old), default));
+    }
+
+    /// <summary>
+    /// Backup, install, reload, verify as the deploy handler runs them: the first deploy verifies;
+    /// the second is checked against another certificate, fails, and its rollback serves the first
+    /// again. Returns the first certificate's thumbprint.
+    /// </summary>
+    private async Task<string> DeployThenFailAsync(ITargetInstaller inst)
+    {
+        var b = Binding(inst.TargetType);
+        var (firstPem, firstKey, first) = NewCert("first");
+        var (secondPem, secondKey, _) = NewCert("second");
+        _vault.Put("key:first", firstKey);
+        _vault.Put("key:second", secondKey);
+
+        var backup = await inst.BackupAsync(b, default);
+        Assert.Null(backup.PreviousThumbprint);
+        await inst.InstallAsync(b, new CertificateMaterial(firstPem, null, "key:first"), default);
+        await inst.ReloadAsync(b, default);
+        Assert.True((await inst.VerifyAsync(b, new ExpectedCertificate("CN=first", first), default)).Success);
+
+        backup = await inst.BackupAsync(b, default);
+        Assert.Equal(first, backup.PreviousThumbprint);
+        await inst.InstallAsync(b, new CertificateMaterial(secondPem, firstPem, "key:second"), default);
+        await inst.ReloadAsync(b, default);
+        var verify = await inst.VerifyAsync(b, new ExpectedCertificate("CN=other", NewCert("other").Sha256), default);
+        Assert.False(verify.Success);
+        Assert.NotEqual(first, verify.ServedThumbprint);
+
+        await inst.RollbackAsync(b, backup, default);
+        Assert.True((await inst.VerifyAsync(b, new ExpectedCertificate("", first), default)).Success);
+        return first;
+    }
+
+    private TargetBinding Binding(string type) => new("t1", type, "web", "localhost", _port);
+
+    internal static (string CertPem, string KeyPem, string Sha256) NewCert(string cn)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=" + cn, key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        return (cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem(), Convert.ToHexString(SHA256.HashData(cert.RawData)));
+    }
+
+    private static string Thumb(string pemFile)
+        => Convert.ToHexString(SHA256.HashData(X509Certificate2.CreateFromPemFile(pemFile).RawData));
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
+    }
+
+    internal sealed class Vault : ISecretStore
+    {
+        private readonly Dictionary<string, string> _items = new();
+        public void Put(string name, string value) => _items[name] = value;
+        public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct) { Put(logicalName, secretValue); return Task.FromResult(logicalName); }
+        public Task PutNamedAsync(string name, string value, CancellationToken ct) { Put(name, value); return Task.CompletedTask; }
+        public Task<string> ResolveAsync(string secretRef, CancellationToken ct)
+            => _items.TryGetValue(secretRef, out var v) ? Task.FromResult(v) : throw new KeyNotFoundException(secretRef);
+    }
+}
