@@ -105,7 +105,7 @@ public sealed class AgentWorker(
             offlineQueue,
             loggerFactory.CreateLogger<AgentConnection>(),
             vault: vault,
-            trial: this.trial);
+            transportTrial: this.trial);
         await agent.StartAsync(ct);
 
         // Termina el episodio actual (no el servicio) cuando cae el canal de datos —en
