@@ -279,9 +279,10 @@ public sealed class OrbitTunnelSession : IAgentTransportSession
 
     public async ValueTask DisposeAsync()
     {
-        if (control.State == WebSocketState.Open)
+        if (control.State is WebSocketState.Open or WebSocketState.CloseReceived)
         {
-            // A normal closure tells the relay the episode ended on purpose; it gets two seconds.
+            // A normal closure tells the relay the episode ended on purpose (or answers its close);
+            // it gets two seconds.
             using CancellationTokenSource grace = new(TimeSpan.FromSeconds(2));
             try
             {
