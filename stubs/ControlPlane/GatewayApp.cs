@@ -22,7 +22,7 @@ public sealed record CredentialRequest(string VaultKey, string CredentialType, J
 public static class GatewayApp
 {
     /// <summary>
-    /// Options (command line `--Name value` or environment): Token, StateDirectory (gateway-state),
+    /// Options (command line `--Name value` or environment): Token, StateDirectory (gateway-state beside the binary),
     /// HttpsPort (5099), OperatorPort (5098), RelayUrl and RelayPin (relay mode), Packages
     /// (StateDirectory/packages). Port 0 picks a free loopback port.
     /// </summary>
@@ -30,7 +30,7 @@ public static class GatewayApp
     {
         var builder = WebApplication.CreateBuilder(args);
         var cfg = builder.Configuration;
-        var state = Path.GetFullPath(cfg["StateDirectory"] ?? "gateway-state");
+        var state = Path.GetFullPath(cfg["StateDirectory"] ?? Path.Combine(AppContext.BaseDirectory, "gateway-state"));
         var options = new GatewayOptions(state, cfg["Token"],
             cfg["RelayUrl"] is { } relay ? new AgentRelayTarget(relay, cfg["RelayPin"] ?? "") : null,
             Path.GetFullPath(cfg["Packages"] ?? Path.Combine(state, "packages")));
@@ -51,6 +51,7 @@ public static class GatewayApp
             else kestrel.ListenLocalhost(httpsPort, Tls);
             kestrel.Listen(IPAddress.Loopback, cfg.GetValue("OperatorPort", 5098));
         });
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSingleton(options).AddSingleton<Gateway>();
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 4 * 1024 * 1024);
 
