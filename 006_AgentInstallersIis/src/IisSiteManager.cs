@@ -29,7 +29,7 @@ public sealed class IisSiteManager : IIisSiteManager
     private const string Prelude = """
         $ErrorActionPreference='Stop'
         Import-Module WebAdministration
-        $b = Get-WebBinding -Name $env:DORLAVEX_IIS_SITE -Protocol https | Select-Object -First 1
+        $b = Get-WebBinding -Name $env:CLM_IIS_SITE -Protocol https | Select-Object -First 1
 
         """;
 
@@ -37,7 +37,7 @@ public sealed class IisSiteManager : IIisSiteManager
         => (await RunAsync("""
             $ErrorActionPreference='Stop'
             Import-Module WebAdministration
-            if (Get-Website | Where-Object { $_.Name -eq $env:DORLAVEX_IIS_SITE }) { 'yes' }
+            if (Get-Website | Where-Object { $_.Name -eq $env:CLM_IIS_SITE }) { 'yes' }
             """, siteName, null, ct)).Trim() == "yes";
 
     public async Task<string?> GetBoundThumbprintAsync(string siteName, CancellationToken ct)
@@ -60,7 +60,7 @@ public sealed class IisSiteManager : IIisSiteManager
     public Task BindAsync(string siteName, string? storeThumbprint, CancellationToken ct)
         => RunAsync(Prelude + """
             if (-not $b) { throw 'El sitio no tiene binding https.' }
-            if ($env:DORLAVEX_IIS_THUMB) { $b.AddSslCertificate($env:DORLAVEX_IIS_THUMB, 'My') } else { $b.RemoveSslCertificate() }
+            if ($env:CLM_IIS_THUMB) { $b.AddSslCertificate($env:CLM_IIS_THUMB, 'My') } else { $b.RemoveSslCertificate() }
             """, siteName, storeThumbprint, ct);
 
     public async Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct)
@@ -82,8 +82,8 @@ public sealed class IisSiteManager : IIisSiteManager
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, CreateNoWindow = true
         };
-        psi.Environment["DORLAVEX_IIS_SITE"] = siteName;
-        psi.Environment["DORLAVEX_IIS_THUMB"] = thumbprint ?? "";
+        psi.Environment["CLM_IIS_SITE"] = siteName;
+        psi.Environment["CLM_IIS_THUMB"] = thumbprint ?? "";
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
         await proc.StandardInput.WriteAsync(script);
         proc.StandardInput.Close();

@@ -10,7 +10,7 @@ public interface IGenericScriptOps
 {
     /// <summary>
     /// Runs <paramref name="command"/> with <paramref name="args"/> (no shell) and returns its exit code.
-    /// DORLAVEX_ACTION carries <paramref name="action"/>; each entry of <paramref name="files"/> is written
+    /// CLM_ACTION carries <paramref name="action"/>; each entry of <paramref name="files"/> is written
     /// to a private temporary file whose path goes in the environment variable named by its key.
     /// </summary>
     Task<int> RunAsync(string command, IReadOnlyList<string> args, string action, IReadOnlyDictionary<string, string> files, CancellationToken ct);
@@ -27,7 +27,7 @@ public sealed class GenericScriptOps : IGenericScriptOps
         // starts in the background cannot hold a pipe of ours open.
         var psi = new ProcessStartInfo(command) { UseShellExecute = false };
         foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.Environment["DORLAVEX_ACTION"] = action;
+        psi.Environment["CLM_ACTION"] = action;
         // On Unix the directory is created with mode 700, so the key file inside is private. The
         // files live only while the command runs: the script must copy what it keeps.
         var dir = Directory.CreateTempSubdirectory("clm-generic-");

@@ -7,8 +7,8 @@ namespace Agent.Installers.Generic;
 /// <summary>
 /// Hands the deployment to an operator-supplied program (vault "generic-conn:&lt;site&gt;",
 /// <see cref="GenericScriptConnection"/>). The program is called once per step with
-/// DORLAVEX_ACTION = install | reload | rollback; on install DORLAVEX_CERT_FILE, DORLAVEX_KEY_FILE
-/// and, when there is a chain, DORLAVEX_CHAIN_FILE hold the paths of PEM files. Exit code 0 is
+/// CLM_ACTION = install | reload | rollback; on install CLM_CERT_FILE, CLM_KEY_FILE
+/// and, when there is a chain, CLM_CHAIN_FILE hold the paths of PEM files. Exit code 0 is
 /// success; any other code fails the step. On rollback the program puts back what it replaced.
 /// </summary>
 public sealed class GenericScriptTargetInstaller(IGenericScriptOps ops, ISecretStore vault) : ITargetInstaller, IConnectionTester
@@ -43,10 +43,10 @@ public sealed class GenericScriptTargetInstaller(IGenericScriptOps ops, ISecretS
     {
         var files = new Dictionary<string, string>
         {
-            ["DORLAVEX_CERT_FILE"] = material.CertificatePem,
-            ["DORLAVEX_KEY_FILE"] = await vault.ResolveAsync(material.PrivateKeyLocationRef, ct),
+            ["CLM_CERT_FILE"] = material.CertificatePem,
+            ["CLM_KEY_FILE"] = await vault.ResolveAsync(material.PrivateKeyLocationRef, ct),
         };
-        if (!string.IsNullOrEmpty(material.ChainPem)) files["DORLAVEX_CHAIN_FILE"] = material.ChainPem;
+        if (!string.IsNullOrEmpty(material.ChainPem)) files["CLM_CHAIN_FILE"] = material.ChainPem;
         await RunAsync(b.SiteName, "install", files, ct);
     }
 

@@ -26,7 +26,7 @@ public sealed class ExchangePowerShellOps : IExchangePowerShellOps
     private const string Prelude = """
         $ErrorActionPreference='Stop'
         if (-not (Get-Command Get-ExchangeCertificate -ErrorAction SilentlyContinue)) { Add-PSSnapin Microsoft.Exchange.Management.PowerShell.SnapIn }
-        $services = $env:DORLAVEX_EX_SERVICES -split ','
+        $services = $env:CLM_EX_SERVICES -split ','
 
         """;
 
@@ -41,14 +41,14 @@ public sealed class ExchangePowerShellOps : IExchangePowerShellOps
 
     public async Task<string> ImportAsync(byte[] pfxBytes, string password, CancellationToken ct)
         => (await RunAsync(Prelude + """
-            $sec = ConvertTo-SecureString $env:DORLAVEX_EX_PASS -AsPlainText -Force
-            Import-ExchangeCertificate -FileData ([Convert]::FromBase64String($env:DORLAVEX_EX_PFX)) -Password $sec |
+            $sec = ConvertTo-SecureString $env:CLM_EX_PASS -AsPlainText -Force
+            Import-ExchangeCertificate -FileData ([Convert]::FromBase64String($env:CLM_EX_PFX)) -Password $sec |
                 Where-Object { $_.HasPrivateKey } | Select-Object -First 1 -ExpandProperty Thumbprint
-            """, [], new() { ["DORLAVEX_EX_PFX"] = Convert.ToBase64String(pfxBytes), ["DORLAVEX_EX_PASS"] = password }, ct)).Trim();
+            """, [], new() { ["CLM_EX_PFX"] = Convert.ToBase64String(pfxBytes), ["CLM_EX_PASS"] = password }, ct)).Trim();
 
     public Task EnableAsync(string thumbprint, IReadOnlyList<string> services, CancellationToken ct)
-        => RunAsync(Prelude + "Enable-ExchangeCertificate -Thumbprint $env:DORLAVEX_EX_THUMB -Services $services -Force",
-            services, new() { ["DORLAVEX_EX_THUMB"] = thumbprint }, ct);
+        => RunAsync(Prelude + "Enable-ExchangeCertificate -Thumbprint $env:CLM_EX_THUMB -Services $services -Force",
+            services, new() { ["CLM_EX_THUMB"] = thumbprint }, ct);
 
     public async Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct)
     {
@@ -69,7 +69,7 @@ public sealed class ExchangePowerShellOps : IExchangePowerShellOps
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, CreateNoWindow = true
         };
-        psi.Environment["DORLAVEX_EX_SERVICES"] = string.Join(',', services);
+        psi.Environment["CLM_EX_SERVICES"] = string.Join(',', services);
         foreach (var (k, v) in env) psi.Environment[k] = v;
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
         await proc.StandardInput.WriteAsync(script);

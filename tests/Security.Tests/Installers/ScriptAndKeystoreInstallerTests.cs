@@ -49,8 +49,8 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "deploy.sh"), """
             set -e
             d=$1
-            case "$DORLAVEX_ACTION" in
-              install) if [ -f "$d/live.pem" ]; then cp "$d/live.pem" "$d/live.pem.bak"; fi; cat "$DORLAVEX_CERT_FILE" "$DORLAVEX_KEY_FILE" > "$d/live.pem" ;;
+            case "$CLM_ACTION" in
+              install) if [ -f "$d/live.pem" ]; then cp "$d/live.pem" "$d/live.pem.bak"; fi; cat "$CLM_CERT_FILE" "$CLM_KEY_FILE" > "$d/live.pem" ;;
               reload) sh "$d/restart.sh" "$d/live.pem" ;;
               rollback) cp "$d/live.pem.bak" "$d/live.pem"; sh "$d/restart.sh" "$d/live.pem" ;;
               *) exit 3 ;;
