@@ -18,5 +18,7 @@ app.MapPaloAlto();
 app.MapAwsAcm();
 app.MapDigitalOcean();
 app.MapKubernetes();
+app.MapVsphere();
+app.MapXenApi();
 
 app.Run();
