@@ -26,7 +26,7 @@ public interface ITomcatKeystoreOps
     Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct);
 }
 
-public sealed class TomcatKeystoreOps : ITomcatKeystoreOps
+public class TomcatKeystoreOps : ITomcatKeystoreOps
 {
     public string? ReadThumbprint(string keystorePath, string password)
     {

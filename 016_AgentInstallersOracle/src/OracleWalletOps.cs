@@ -1,82 +1,8 @@
-using System.Diagnostics;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
+using Agent.Installers.Tomcat;
 
 namespace Agent.Installers.Oracle;
 
-/// <summary>Filesystem, process and TLS operations of the Oracle wallet target; <see cref="OracleWalletOps"/> is the real one.</summary>
-public interface IOracleWalletOps
-{
-    /// <summary>SHA-256 (uppercase hex over DER) of the key entry's certificate in the wallet, or null when the file is absent.</summary>
-    string? ReadThumbprint(string walletFile, string password);
+/// <summary>The wallet is a PKCS#12 file like a Tomcat keystore, so the same file, process and TLS operations serve it.</summary>
+public interface IOracleWalletOps : ITomcatKeystoreOps;
 
-    /// <summary>Copies the wallet to "&lt;path&gt;.clmbak"; with no wallet, removes a stale backup.</summary>
-    void BackupWallet(string walletFile);
-
-    void WriteWallet(string walletFile, byte[] pkcs12);
-
-    /// <summary>Puts "&lt;path&gt;.clmbak" back; with no backup, removes the wallet.</summary>
-    void RestoreWallet(string walletFile);
-
-    /// <summary>Runs the command through the platform shell; throws on non-zero exit.</summary>
-    Task RunReloadAsync(string command, CancellationToken ct);
-
-    Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct);
-}
-
-public sealed class OracleWalletOps : IOracleWalletOps
-{
-    public string? ReadThumbprint(string walletFile, string password)
-    {
-        if (!File.Exists(walletFile)) return null;
-        using var cert = X509CertificateLoader.LoadPkcs12FromFile(walletFile, password);
-        return Convert.ToHexString(SHA256.HashData(cert.RawData));
-    }
-
-    public void BackupWallet(string walletFile)
-    {
-        // Only the state just before this install is kept; the copy keeps the wallet's mode.
-        if (File.Exists(walletFile)) File.Copy(walletFile, walletFile + ".clmbak", overwrite: true);
-        else File.Delete(walletFile + ".clmbak");
-    }
-
-    public void WriteWallet(string walletFile, byte[] pkcs12)
-    {
-        // An existing wallet keeps its owner and mode; a new one is created owner-only, so the
-        // reload command may have to hand it to the Oracle user.
-        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using var fs = new FileStream(walletFile, options);
-        fs.Write(pkcs12);
-    }
-
-    public void RestoreWallet(string walletFile)
-    {
-        // Copied, not moved, so a repeated rollback restores the same content again.
-        if (File.Exists(walletFile + ".clmbak")) File.Copy(walletFile + ".clmbak", walletFile, overwrite: true);
-        else File.Delete(walletFile);
-    }
-
-    public async Task RunReloadAsync(string command, CancellationToken ct)
-    {
-        // Output is inherited, not redirected, so a restarted daemon cannot hold a pipe of ours open.
-        var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "cmd.exe" : "/bin/sh") { UseShellExecute = false };
-        psi.ArgumentList.Add(OperatingSystem.IsWindows() ? "/c" : "-c");
-        psi.ArgumentList.Add(command);
-        using var p = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar el comando de recarga.");
-        await p.WaitForExitAsync(ct);
-        if (p.ExitCode != 0) throw new InvalidOperationException($"reload command failed with exit code {p.ExitCode}");
-    }
-
-    public async Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct)
-    {
-        using var tcp = new TcpClient();
-        await tcp.ConnectAsync(host, port, ct);
-        // Validation is bypassed on purpose: only the served certificate's hash matters here.
-        await using var ssl = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
-        await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, ct);
-        return ssl.RemoteCertificate is { } cert ? Convert.ToHexString(SHA256.HashData(cert.GetRawCertData())) : null;
-    }
-}
+public sealed class OracleWalletOps : TomcatKeystoreOps, IOracleWalletOps;
