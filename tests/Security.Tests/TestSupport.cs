@@ -41,6 +41,24 @@ public static class InstallerTestSupport
         return pub.CopyWithPrivateKey(key);
     }
 
+    /// <summary>
+    /// A CA the platform trusts for this run: it enters the current user's Root store before any test
+    /// builds a chain (.NET caches that store) and leaves it when the process exits.
+    /// </summary>
+    public static readonly X509Certificate2 TrustedCa = Issue("Test CA " + Guid.NewGuid());
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void TrustCa()
+    {
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Add(TrustedCa); }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            root.Open(OpenFlags.ReadWrite);
+            root.Remove(TrustedCa);
+        };
+    }
+
     public static string KeyPem(X509Certificate2 cert) => cert.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem();
 
     public static string Sha256(X509Certificate2 cert) => Convert.ToHexString(SHA256.HashData(cert.RawData));

@@ -12,13 +12,13 @@ namespace Security.Tests.Installers;
 
 /// <summary>
 /// FileReloadTargetInstaller with the real FileReloadOps in a temp dir, driven in DeployCertificateHandler's
-/// order. FileReloadOps validates the served chain with default policy, so the test CA goes into the
-/// current user's Root store (which .NET's chain builder trusts on Linux) for the test's lifetime.
+/// order. FileReloadOps validates the served chain with default policy, so the certificates are issued
+/// by InstallerTestSupport.TrustedCa.
 /// </summary>
 public sealed class FileReloadTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("clm-filereload-").FullName;
-    private readonly X509Certificate2 _ca = Issue("Test CA");
+    private readonly X509Certificate2 _ca = TrustedCa;
     private readonly X509Certificate2 _old;
     private readonly Vault _vault = new();
     private TlsEndpoint _endpoint = null!;
@@ -32,7 +32,6 @@ public sealed class FileReloadTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Add(_ca); }
         File.WriteAllText(P("site.crt"), _old.ExportCertificatePem());
         File.WriteAllText(P("site.key"), KeyPem(_old));
         _endpoint = new TlsEndpoint(P("site.crt"), P("site.key"), P("reloads"));
@@ -43,7 +42,6 @@ public sealed class FileReloadTests : IAsyncLifetime
     public Task DisposeAsync()
     {
         _endpoint.Dispose();
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Remove(_ca); }
         Directory.Delete(_dir, true);
         return Task.CompletedTask;
     }
