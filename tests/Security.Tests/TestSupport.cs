@@ -41,6 +41,25 @@ public static class InstallerTestSupport
         return pub.CopyWithPrivateKey(key);
     }
 
+    /// <summary>
+    /// Puts <paramref name="ca"/> in the current user's Root store, which .NET's chain builder trusts on
+    /// Linux, and waits until chain building sees it: the runtime caches that store, and a reload racing
+    /// the add (a TLS handshake in another test) can keep the old copy for seconds.
+    /// </summary>
+    public static void Trust(X509Certificate2 ca)
+    {
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Add(ca); }
+        using var chain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck } };
+        for (var i = 0; i < 100 && !chain.Build(ca); i++) Thread.Sleep(100);
+    }
+
+    public static void Distrust(X509Certificate2 ca)
+    {
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        root.Open(OpenFlags.ReadWrite);
+        root.Remove(ca);
+    }
+
     public static string KeyPem(X509Certificate2 cert) => cert.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem();
 
     public static string Sha256(X509Certificate2 cert) => Convert.ToHexString(SHA256.HashData(cert.RawData));

@@ -32,7 +32,7 @@ public sealed class FileReloadTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Add(_ca); }
+        Trust(_ca);
         File.WriteAllText(P("site.crt"), _old.ExportCertificatePem());
         File.WriteAllText(P("site.key"), KeyPem(_old));
         _endpoint = new TlsEndpoint(P("site.crt"), P("site.key"), P("reloads"));
@@ -43,7 +43,7 @@ public sealed class FileReloadTests : IAsyncLifetime
     public Task DisposeAsync()
     {
         _endpoint.Dispose();
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Remove(_ca); }
+        Distrust(_ca);
         Directory.Delete(_dir, true);
         return Task.CompletedTask;
     }
@@ -90,26 +90,6 @@ public sealed class FileReloadTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Failed_verify_rolls_back_files_and_reruns_reload()
-    {
-        var wrongName = Issue("other.example", _ca);
-        var backup = await _installer.BackupAsync(Binding, default);
-        await _installer.InstallAsync(Binding, await Material(wrongName), default);
-        await _installer.ReloadAsync(Binding, default);
-
-        var verify = await _installer.VerifyAsync(Binding, new ExpectedCertificate("", Sha256(wrongName)), default);
-        Assert.False(verify.Success);
-        Assert.Contains("AuthenticationException", verify.Error);
-
-        await _installer.RollbackAsync(Binding, backup, default);
-        Assert.Equal(2, Reloads);
-        Assert.Equal(_old.ExportCertificatePem(), File.ReadAllText(P("site.crt")));
-        Assert.Equal(KeyPem(_old), File.ReadAllText(P("site.key")));
-        Assert.True((await _installer.VerifyAsync(Binding, new ExpectedCertificate("", backup.PreviousThumbprint!), default)).Success);
-        Assert.True(await _installer.IsRollbackStateRestoredAsync(Binding, backup, default));
-    }
-
-    [Fact]
     public async Task Rollback_of_a_first_deployment_removes_the_files_despite_a_stale_backup()
     {
         File.Move(P("site.crt"), P("site.crt.clmbak"));
@@ -137,7 +117,7 @@ public sealed class FileReloadTests : IAsyncLifetime
     }
 
     /// <summary>A loopback TLS server that, like nginx, picks up the files again only after each reload.</summary>
-    private sealed class TlsEndpoint : IDisposable
+    internal sealed class TlsEndpoint : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         private readonly CancellationTokenSource _stop = new();
