@@ -88,26 +88,6 @@ public sealed class FileReloadTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Failed_verify_rolls_back_files_and_reruns_reload()
-    {
-        var wrongName = Issue("other.example", _ca);
-        var backup = await _installer.BackupAsync(Binding, default);
-        await _installer.InstallAsync(Binding, await Material(wrongName), default);
-        await _installer.ReloadAsync(Binding, default);
-
-        var verify = await _installer.VerifyAsync(Binding, new ExpectedCertificate("", Sha256(wrongName)), default);
-        Assert.False(verify.Success);
-        Assert.Contains("AuthenticationException", verify.Error);
-
-        await _installer.RollbackAsync(Binding, backup, default);
-        Assert.Equal(2, Reloads);
-        Assert.Equal(_old.ExportCertificatePem(), File.ReadAllText(P("site.crt")));
-        Assert.Equal(KeyPem(_old), File.ReadAllText(P("site.key")));
-        Assert.True((await _installer.VerifyAsync(Binding, new ExpectedCertificate("", backup.PreviousThumbprint!), default)).Success);
-        Assert.True(await _installer.IsRollbackStateRestoredAsync(Binding, backup, default));
-    }
-
-    [Fact]
     public async Task Rollback_of_a_first_deployment_removes_the_files_despite_a_stale_backup()
     {
         File.Move(P("site.crt"), P("site.crt.clmbak"));
@@ -135,7 +115,7 @@ public sealed class FileReloadTests : IAsyncLifetime
     }
 
     /// <summary>A loopback TLS server that, like nginx, picks up the files again only after each reload.</summary>
-    private sealed class TlsEndpoint : IDisposable
+    internal sealed class TlsEndpoint : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         private readonly CancellationTokenSource _stop = new();
