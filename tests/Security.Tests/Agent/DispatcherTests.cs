@@ -28,6 +28,7 @@ namespace Security.Tests;
 /// <summary>
 /// Each command through CommandDispatcher joined as Program.cs joins it.
 /// </summary>
+[Collection("Console")]
 public sealed class DispatcherTests : IDisposable
 {
     private static readonly byte[] Package = Encoding.UTF8.GetBytes("{\"Agent\":{\"Transport\":{\"Mode\":\"DirectMtls\"}}}");
@@ -99,6 +100,22 @@ public sealed class DispatcherTests : IDisposable
             CertPath = P("site.crt"), KeyPath = P("site.key"), ReloadCommand = $"echo reload >> '{P("reloads")}'",
         }), default);
         return new(P("site.crt"), P("site.key"), P("reloads"));
+    }
+
+    [Fact]
+    public async Task Describe_package_and_help_list_what_the_agent_registers_and_runs()
+    {
+        var registered = _sp.GetServices<ITargetInstaller>().Select(i => i.TargetType);
+        Assert.Equal(AgentPluginCatalog.TargetTypes.Order(), registered.Order());
+        Assert.Contains("targetTypes=" + string.Join(',', AgentPluginCatalog.TargetTypes), AgentPluginCatalog.Describe());
+
+        var output = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(output);
+        try { Assert.True(await AgentCommandLine.TryRunAsync(["--help"], default)); }
+        finally { Console.SetOut(original); }
+        Assert.Contains("Usage: clm-agent enroll", output.ToString());
+        Assert.False(await AgentCommandLine.TryRunAsync(["--runtime-config", "x.json"], default));
     }
 
     [Fact]

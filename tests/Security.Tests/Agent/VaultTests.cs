@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Security.Tests;
 
+[Collection("Console")] // both swap Console.Out
 public sealed class VaultTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("vault-").FullName;
