@@ -23,7 +23,7 @@ public static class GatewayApp
 {
     /// <summary>
     /// Options (command line `--Name value` or environment): Token, StateDirectory (gateway-state beside the binary),
-    /// HttpsPort (5099), OperatorPort (5098), RelayUrl and RelayPin (relay mode), Packages
+    /// HttpsPort (5099), OperatorPort (5098), RelayPort (relay mode with the relay stand-in), RelayUrl and RelayPin (relay mode), Packages
     /// (StateDirectory/packages). Port 0 picks a free loopback port.
     /// </summary>
     public static WebApplication Build(string[] args)
@@ -31,8 +31,12 @@ public static class GatewayApp
         var builder = WebApplication.CreateBuilder(args);
         var cfg = builder.Configuration;
         var state = Path.GetFullPath(cfg["StateDirectory"] ?? Path.Combine(AppContext.BaseDirectory, "gateway-state"));
+        // Relay mode with the relay stand-in (RelayEndpoint): its URL and pin go out unless RelayUrl/RelayPin name others.
+        var relayPort = cfg.GetValue<int?>("RelayPort");
+        var relayCertificate = relayPort is null ? null : ServerCertificate(Path.Combine(state, "relay"));
         var options = new GatewayOptions(state, cfg["Token"],
-            cfg["RelayUrl"] is { } relay ? new AgentRelayTarget(relay, cfg["RelayPin"] ?? "") : null,
+            (cfg["RelayUrl"] ?? (relayPort is { } port ? RelayEndpoint.Url(port) : null)) is { } relay
+                ? new AgentRelayTarget(relay, cfg["RelayPin"] ?? (relayCertificate is null ? "" : RelayEndpoint.Pin(relayCertificate))) : null,
             Path.GetFullPath(cfg["Packages"] ?? Path.Combine(state, "packages")));
         Directory.CreateDirectory(options.Packages);
         var certificate = ServerCertificate(state);
@@ -50,6 +54,7 @@ public static class GatewayApp
             if (httpsPort == 0) kestrel.Listen(IPAddress.Loopback, 0, Tls);
             else kestrel.ListenLocalhost(httpsPort, Tls);
             kestrel.Listen(IPAddress.Loopback, cfg.GetValue("OperatorPort", 5098));
+            if (relayPort is { } relayAt) kestrel.ListenLocalhost(relayAt, listen => listen.UseHttps(relayCertificate!));
         });
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSingleton(options).AddSingleton<Gateway>();
@@ -72,6 +77,13 @@ public static class GatewayApp
             "enrollment token {Token}, relay {Relay}, packages {Packages}",
             HttpsBase(), Path.Combine(state, "server.crt"), Gateway.Thumbprint(certificate), gateway.Agents.Count,
             options.Token is null ? "not set" : "set", options.Relay?.RelayUrl ?? "none", JsonSerializer.Serialize(Packages())));
+
+        if (relayPort is { } relayOn)
+        {
+            RelayEndpoint.Map(app, relayOn, gateway, HttpsBase, log);
+            app.Lifetime.ApplicationStarted.Register(() => log.LogInformation("Orbit relay stand-in {Url}, certificate SHA-256 {Pin}, forwarding to {Hub}.",
+                RelayEndpoint.Url(relayOn), RelayEndpoint.Pin(relayCertificate!), HttpsBase()));
+        }
 
         // The hub and packages only over HTTPS, the operator endpoints only over the plain loopback port.
         app.Use(async (context, next) =>

@@ -159,7 +159,11 @@ public sealed class OrbitTunnelSession : IAgentTransportSession
             {
             }
 
-            logger.LogWarning("El relay Orbit cerró el túnel ({Estado}: {Motivo}).", control.CloseStatus, control.CloseStatusDescription);
+            // Closed (not CloseReceived) is the relay answering our own close from DisposeAsync.
+            if (control.State == WebSocketState.CloseReceived)
+            {
+                logger.LogWarning("El relay Orbit cerró el túnel ({Estado}: {Motivo}).", control.CloseStatus, control.CloseStatusDescription);
+            }
         }
         catch (OperationCanceledException) when (closing.IsCancellationRequested)
         {
