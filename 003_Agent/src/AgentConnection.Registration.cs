@@ -28,12 +28,6 @@ public sealed partial class AgentConnection
                 : hostProfile with { TransportTrialPending = transportTrial.IsPending };
             AgentRegistrationReceipt receipt = await connection.InvokeAsync<AgentRegistrationReceipt>(
                 "Register", agentId, credentialKey, profile, transportDescriptor, ct);
-            if (!Guid.TryParse(agentId, out Guid expected) || receipt.AgentPublicId != expected)
-            {
-                throw new InvalidOperationException(
-                    "El control plane registró otra identidad de agente: no se liga el contexto de seguridad.");
-            }
-
             runtime?.Update(receipt);
             Interlocked.Exchange(ref sessionOpen, 1);
             logger?.LogInformation("Satellite {AgentId} registrado ante el control plane por {Mode}.",

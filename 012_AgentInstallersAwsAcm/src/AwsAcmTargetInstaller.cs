@@ -10,7 +10,7 @@ namespace Agent.Installers.AwsAcm;
 /// Imports into AWS Certificate Manager. Each site keeps one certificate in ACM: its ARN and the
 /// vault reference of the key it was imported with live in the vault under
 /// "aws-acm-state:&lt;site&gt;", so a renewal re-imports over the same ARN and whatever uses it
-/// (load balancers, CloudFront) takes the new certificate unchanged.
+/// (load balancers, for example) takes the new certificate unchanged.
 /// </summary>
 public sealed class AwsAcmTargetInstaller(IAcmClient acm, ISecretStore vault) : ITargetInstaller, IConnectionTester
 {

@@ -194,7 +194,7 @@ public sealed class DispatcherTests : IDisposable
         using var web = await Nginx();
         var nginx = Payload<ConnectionTestResult>(await Run(new TestTargetConnectionCommand("nginx", "web1", "localhost", web.Port)));
         Assert.True(nginx.Success, nginx.Message);
-        var other = Payload<ConnectionTestResult>(await Run(new TestTargetConnectionCommand("WebLogic", "web1", "localhost", web.Port)));
+        var other = Payload<ConnectionTestResult>(await Run(new TestTargetConnectionCommand("Unknown", "web1", "localhost", web.Port)));
         Assert.Equal((false, false), (other.Success, other.Supported));
         Assert.False(File.Exists(P("reloads")));
     }
@@ -219,7 +219,7 @@ public sealed class DispatcherTests : IDisposable
     [Theory]
     [InlineData("HyperV", "hv1", "HYPERVISOR_PLATFORM_UNSUPPORTED")]
     [InlineData("VMware", "absent", "HYPERVISOR_CONNECTION_NOT_FOUND")]
-    [InlineData("Proxmox", "hv1", "HYPERVISOR_TYPE_UNSUPPORTED")]
+    [InlineData("Unknown", "hv1", "HYPERVISOR_TYPE_UNSUPPORTED")]
     public async Task EnumerateVms_fails_closed_with_its_code(string type, string connection, string code)
     {
         await _vault.PutNamedAsync("hypervisor-conn:hv1", Hv, default);
