@@ -1,7 +1,9 @@
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
 using System.ServiceProcess;
 using Microsoft.Win32;
 
@@ -14,6 +16,7 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
     /// Instance keys go under this root, and the full path ends in MSSQLServer\SuperSocketNetLib.
     /// </summary>
     private const string SqlServerRoot = @"SOFTWARE\Microsoft\Microsoft SQL Server";
+    private static readonly TimeSpan StatusTimeout = TimeSpan.FromMinutes(2);
 
     public string ImportPfx(byte[] pfxBytes, string password)
     {
@@ -49,13 +52,37 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
         k.SetValue("Certificate", thumbprintLowerHex, RegistryValueKind.String);
     }
 
-    // Resuelve la cuenta del servicio; el permiso sobre la clave privada no se concede aún,
-    // por lo que siempre devuelve false.
+    // Concede lectura de la clave privada importada a la cuenta del servicio (NT Service\<ServiceName>
+    // con su cuenta virtual); false si no se pudo.
     public bool TryGrantPrivateKeyRead(string storeThumbprint, string serviceName)
     {
         EnsureWindows();
-        ResolveServiceAccount(serviceName);
-        return false;
+        var account = ResolveServiceAccount(serviceName);
+        if (string.IsNullOrWhiteSpace(account)) return false;
+        try
+        {
+            using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            var found = store.Certificates.Find(X509FindType.FindByThumbprint, storeThumbprint, validOnly: false);
+            if (found.Count == 0) return false;
+            using AsymmetricAlgorithm? key = (AsymmetricAlgorithm?)found[0].GetRSAPrivateKey() ?? found[0].GetECDsaPrivateKey();
+            var crypto = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Crypto");
+            var keyFile = new FileInfo(key switch
+            {
+                RSACng rsa => Path.Combine(crypto, "Keys", rsa.Key.UniqueName!),
+                ECDsaCng ec => Path.Combine(crypto, "Keys", ec.Key.UniqueName!),
+                RSACryptoServiceProvider csp => Path.Combine(crypto, "RSA", "MachineKeys", csp.CspKeyContainerInfo.UniqueKeyContainerName),
+                _ => throw new CryptographicException("Clave privada no localizable."),
+            });
+            var acl = keyFile.GetAccessControl();
+            acl.AddAccessRule(new FileSystemAccessRule(new NTAccount(account), FileSystemRights.Read, AccessControlType.Allow));
+            keyFile.SetAccessControl(acl);
+            return true;
+        }
+        catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException or IdentityNotMappedException or ArgumentException)
+        {
+            return false;
+        }
     }
 
     private static string? ResolveServiceAccount(string serviceName)
@@ -75,19 +102,18 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
             await WaitForStatusAsync(sc, ServiceControllerStatus.Stopped, ct);
         }
         sc.Start();
-        // Returns once the service reports Running, without checking that TLS is already being
-        // served.
         await WaitForStatusAsync(sc, ServiceControllerStatus.Running, ct);
     }
 
     private static async Task WaitForStatusAsync(ServiceController sc, ServiceControllerStatus target, CancellationToken ct)
     {
-        // Polls every 500 ms with no time limit of its own, so only cancelling ct ends the wait if
-        // the target state never arrives.
+        var deadline = DateTime.UtcNow + StatusTimeout;
         while (true)
         {
             sc.Refresh();
             if (sc.Status == target) return;
+            if (DateTime.UtcNow >= deadline)
+                throw new System.TimeoutException($"El servicio {sc.ServiceName} no llegó a {target} en {StatusTimeout.TotalMinutes} min.");
             await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
         }
     }

@@ -18,6 +18,8 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
     private ISecretStore       _vault;
     private const string BackupPrefix = "sqlserver-cert-v1:";
     private const int DefaultPort = 1433;
+    private static readonly TimeSpan VerifyInterval = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan VerifyWindow = TimeSpan.FromSeconds(60);
 
     public SqlServerTargetInstaller(ISqlServerCertOps ops, ISecretStore vault)
     {
@@ -76,7 +78,20 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
         await _ops.RestartServiceAsync(conn.ServiceName, ct);
     }
 
+    // El servicio informa Running antes de servir TLS: se repite la sonda hasta que el certificado
+    // coincide o pasa VerifyWindow, y se informa la última respuesta.
     public async Task<VerifyResult> VerifyAsync(TargetBinding b, ExpectedCertificate expected, CancellationToken ct)
+    {
+        var deadline = DateTime.UtcNow + VerifyWindow;
+        while (true)
+        {
+            var result = await ProbeAsync(b, expected, ct);
+            if (result.Success || DateTime.UtcNow + VerifyInterval > deadline) return result;
+            await Task.Delay(VerifyInterval, ct);
+        }
+    }
+
+    private async Task<VerifyResult> ProbeAsync(TargetBinding b, ExpectedCertificate expected, CancellationToken ct)
     {
         try
         {

@@ -39,11 +39,26 @@ public sealed class SqlServerTests
         Assert.Equal([1433], ops.ProbedPorts);
     }
 
+    [Fact]
+    public async Task Verify_probes_again_until_the_restarted_instance_serves_the_new_certificate()
+    {
+        var ops = new FakeSqlOps { Served = "NEW-SHA256" };
+        ops.Answers.Enqueue("OLD-SHA256");
+        var installer = new SqlServerTargetInstaller(ops, new Vault());
+
+        var result = await installer.VerifyAsync(new TargetBinding("t1", "SqlServer", "db1", "db1.example.com", 1533),
+            new ExpectedCertificate("CN=db1.example.com", "new-sha256"), default);
+
+        Assert.True(result.Success);
+        Assert.Equal([1533, 1533], ops.ProbedPorts);
+    }
+
     private sealed class FakeSqlOps : ISqlServerCertOps
     {
         public readonly Dictionary<string, string> Registry = new();
         public readonly List<string> Restarts = new();
         public readonly List<int> ProbedPorts = new();
+        public readonly Queue<string?> Answers = new();
         public string? Served;
 
         public string ImportPfx(byte[] pfxBytes, string password)
@@ -67,7 +82,7 @@ public sealed class SqlServerTests
         public Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct)
         {
             ProbedPorts.Add(port);
-            return Task.FromResult(Served);
+            return Task.FromResult(Answers.Count > 0 ? Answers.Dequeue() : Served);
         }
     }
 }
