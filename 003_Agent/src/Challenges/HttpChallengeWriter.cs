@@ -12,9 +12,6 @@ public sealed class HttpChallengeWriter : IHttpChallengeWriter
 {
     public async Task<string> WriteAsync(string webRoot, string token, string keyAuthorization, CancellationToken ct)
     {
-        // The token becomes a file name: base64url has no separator and no '.', so it cannot
-        // leave the challenge directory.
-        if (!IsBase64Url(token)) throw new ArgumentException("El token ACME debe ser base64url.", nameof(token));
         var dir = Directory.CreateDirectory(Path.Combine(webRoot, ".well-known", "acme-challenge"));
         var path = Path.Combine(dir.FullName, token);
         // Written beside and moved into place, so the ACME server never reads a half-written file.

@@ -258,7 +258,7 @@ public sealed class OrbitVault : ISecretStore
         using (var gcm = new AesGcm(key, TagSize))
             gcm.Encrypt(nonce, plaintext, container.AsSpan(PrefixSize), container.AsSpan(BoundSize + NonceSize, TagSize),
                 AssociatedData(fileName, container));
-        WriteAtomically(fileName, container);
+        WriteAtomically(Path.Combine(directory, fileName), container);
     }
 
     private static byte[] Decrypt(string fileName, byte[] container, byte[] key)
@@ -331,13 +331,12 @@ public sealed class OrbitVault : ISecretStore
         Audited(operation, keyName, () => { action(); return true; });
 
     private void WriteJson<T>(string fileName, T value) =>
-        WriteAtomically(fileName, JsonSerializer.SerializeToUtf8Bytes(value, Json));
+        WriteAtomically(Path.Combine(directory, fileName), JsonSerializer.SerializeToUtf8Bytes(value, Json));
 
     /// <summary>Readers see the old file or the complete new one, never a partial write.</summary>
-    private void WriteAtomically(string fileName, byte[] contents)
+    internal static void WriteAtomically(string path, byte[] contents)
     {
-        var path = Path.Combine(directory, fileName);
-        var tmpPath = Path.Combine(directory, $".{fileName}.{Guid.NewGuid():N}.tmp");
+        var tmpPath = Path.Combine(Path.GetDirectoryName(path)!, $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
         try
         {
             AesGcmFileSecretStore.WriteNewRestrictedFile(tmpPath, contents);

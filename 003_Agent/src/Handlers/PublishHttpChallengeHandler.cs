@@ -9,6 +9,8 @@ public sealed class PublishHttpChallengeHandler(IHttpChallengeWriter writer)
 {
     public async Task<AgentCommandResult> HandleAsync(PublishHttpChallengeCommand cmd, CancellationToken ct)
     {
+        // The token becomes a file name: base64url has no separator and no '.', so it cannot
+        // leave the challenge directory.
         if (!HttpChallengeWriter.IsBase64Url(cmd.Token))
             return AgentCommandResult.Fail("ACME_TOKEN_INVALID");
         // RFC 8555 §8.1: token "." base64url(thumbprint). Anything else would publish arbitrary

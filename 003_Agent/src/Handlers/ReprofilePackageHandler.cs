@@ -32,7 +32,7 @@ public sealed class ReprofilePackageHandler(IReprofilePackageSource source, Repr
 
         try
         {
-            var path = await stager.StageAsync(package, url.AbsolutePath, ct);
+            var path = await stager.StageAsync(package, Uri.UnescapeDataString(url.AbsolutePath), ct);
             return AgentCommandResult.Ok(new AgentStepResult("Download", true), new AgentStepResult("Stage", true, path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -72,10 +72,6 @@ public sealed class OrbitTunnelSession : IAgentTransportSession
         ILoggerFactory loggerFactory,
         CancellationToken ct)
     {
-        ArgumentNullException.ThrowIfNull(hubUrl);
-        ArgumentNullException.ThrowIfNull(signingKey);
-        ArgumentNullException.ThrowIfNull(relayConnector);
-        ArgumentNullException.ThrowIfNull(loggerFactory);
         try
         {
             WebSocket control = await OpenChannelAsync(relayConnector, signingKey, "control", ct);

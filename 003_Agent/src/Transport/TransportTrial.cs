@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Agent.Crypto;
 using Agent.Enrollment;
 
 namespace Agent.Transport;
@@ -68,10 +69,10 @@ public sealed class TransportTrial(string runtimeConfigurationPath) : ITransport
         {
             if (!IsPending && AgentRuntimeConfigurationReader.CanBeLoadedByTheHost(runtimeConfigurationPath))
             {
-                WriteAtomically(BackupPath, File.ReadAllBytes(runtimeConfigurationPath));
+                OrbitVault.WriteAtomically(BackupPath, File.ReadAllBytes(runtimeConfigurationPath));
             }
 
-            WriteAtomically(runtimeConfigurationPath, content);
+            OrbitVault.WriteAtomically(runtimeConfigurationPath, content);
         }
     }
 
@@ -125,37 +126,6 @@ public sealed class TransportTrial(string runtimeConfigurationPath) : ITransport
 
             File.Move(BackupPath, runtimeConfigurationPath, overwrite: true);
             return RuntimeConfigurationRecovery.Restored;
-        }
-    }
-
-    /// <summary>Temporary file in the same directory, then a rename: a reader sees the old or the whole new file.</summary>
-    private static void WriteAtomically(string destination, byte[] content)
-    {
-        string temporary = Path.Combine(
-            Path.GetDirectoryName(destination)!, $".{Path.GetFileName(destination)}.{Guid.NewGuid():N}.tmp");
-        FileStreamOptions options = new() { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows())
-        {
-            // Same owner-only mode as AgentRuntimeConfigurationWriter gives the file.
-            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        }
-
-        try
-        {
-            using (FileStream stream = new(temporary, options))
-            {
-                stream.Write(content);
-                stream.Flush(flushToDisk: true);
-            }
-
-            File.Move(temporary, destination, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporary))
-            {
-                File.Delete(temporary);
-            }
         }
     }
 }

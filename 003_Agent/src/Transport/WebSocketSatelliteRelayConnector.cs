@@ -18,13 +18,6 @@ public sealed class WebSocketSatelliteRelayConnector
 
     public WebSocketSatelliteRelayConnector(Uri relayUrl, string? tlsPinSha256, ILogger<WebSocketSatelliteRelayConnector> logger)
     {
-        ArgumentNullException.ThrowIfNull(relayUrl);
-        ArgumentNullException.ThrowIfNull(logger);
-        if (!relayUrl.IsAbsoluteUri || relayUrl.Scheme != Uri.UriSchemeHttps)
-        {
-            throw new ArgumentException("El relay Orbit se alcanza por una URL HTTPS absoluta.", nameof(relayUrl));
-        }
-
         RelayUrl = relayUrl;
         // Same host, port and path; only the scheme becomes wss.
         webSocketUrl = new UriBuilder(relayUrl) { Scheme = Uri.UriSchemeWss }.Uri;

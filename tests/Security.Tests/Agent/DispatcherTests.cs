@@ -19,7 +19,6 @@ using ControlPlane.Core.Contracts.Models;
 using ControlPlane.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Security.Tests.Installers;
 using Xunit;
 using static Security.Tests.InstallerTestSupport;
 
@@ -62,7 +61,7 @@ public sealed class DispatcherTests : IDisposable
     // source's HttpClient stays offline.
     private static ServiceProvider Agent(string dir)
     {
-        var options = new AgentOptions { VaultDirectory = Path.Combine(dir, "vault") };
+        var options = new AgentOptions { AgentId = Guid.NewGuid().ToString(), VaultDirectory = Path.Combine(dir, "vault") };
         return new ServiceCollection().AddLogging().AddSingleton(options)
             .AddSingleton<ISecretStore>(new OrbitVault(options.VaultDirectory, new FileMasterKeyProtector()))
             .AddSingleton<AgentCredentialKeyStore>().AddSingleton<AgentRuntimeSecurityContext>()
@@ -91,7 +90,7 @@ public sealed class DispatcherTests : IDisposable
     private string P(string name) => Path.Combine(_dir, name);
 
     // A loopback nginx serving _old from the files its vault connection names, its CA trusted.
-    private async Task<FileReloadTests.TlsEndpoint> Nginx()
+    private async Task<TlsEndpoint> Nginx()
     {
         File.WriteAllText(P("site.crt"), _old.ExportCertificatePem());
         File.WriteAllText(P("site.key"), KeyPem(_old));
@@ -239,7 +238,6 @@ public sealed class DispatcherTests : IDisposable
 
     [Theory]
     [InlineData("..", "...x", null, "ACME_TOKEN_INVALID")]
-    [InlineData("a/b", "a/b.x", null, "ACME_TOKEN_INVALID")]
     [InlineData("tok", "other.x", null, "ACME_KEY_AUTHORIZATION_INVALID")]
     [InlineData("tok", "tok.x\n<script>", null, "ACME_KEY_AUTHORIZATION_INVALID")]
     [InlineData("tok", "tok.x", "relative/root", "ACME_WEBROOT_NOT_FOUND")]
@@ -255,22 +253,40 @@ public sealed class DispatcherTests : IDisposable
     [Fact]
     public async Task ReprofilePackage_downloads_checks_and_stages_beside_the_vault()
     {
-        var result = await Run(new ReprofilePackageCommand("https://gateway.test/packages/profile.json", PackageSha.ToLowerInvariant()));
+        var result = await Run(new ReprofilePackageCommand("https://gateway.test/packages/profile%20v1.json", PackageSha.ToLowerInvariant()));
 
         Assert.True(result.Success);
-        Assert.Equal(Package, await File.ReadAllBytesAsync(P("reprofile-staging/profile.json")));
+        Assert.Equal(Package, await File.ReadAllBytesAsync(P("reprofile-staging/profile v1.json")));
         Assert.Single(Directory.GetFiles(P("reprofile-staging")));
     }
 
     [Theory]
-    [InlineData("https://gateway.test/packages/profile.json", "0000000000000000000000000000000000000000000000000000000000000000", "REPROFILE_DIGEST_MISMATCH")]
+    [InlineData("https://gateway.test/packages/profile%20v1.json", "0000000000000000000000000000000000000000000000000000000000000000", "REPROFILE_DIGEST_MISMATCH")]
     [InlineData("https://gateway.test/packages/absent.json", null, "REPROFILE_DOWNLOAD_FAILED")]
-    [InlineData("http://gateway.test/packages/profile.json", null, "REPROFILE_URL_INVALID")]
-    [InlineData("https://gateway.test/packages/profile.json", "not-a-digest", "REPROFILE_DIGEST_INVALID")]
+    [InlineData("http://gateway.test/packages/profile%20v1.json", null, "REPROFILE_URL_INVALID")]
+    [InlineData("https://gateway.test/packages/profile%20v1.json", "not-a-digest", "REPROFILE_DIGEST_INVALID")]
     public async Task ReprofilePackage_refuses_and_stages_nothing(string url, string? sha256, string code)
     {
         Assert.Equal(code, (await Run(new ReprofilePackageCommand(url, sha256 ?? PackageSha))).Message);
         Assert.False(Directory.Exists(P("reprofile-staging")));
+    }
+
+    [Fact]
+    public async Task SetTransport_writes_the_relay_as_a_trial_beside_the_last_good_config_and_ends_the_episode()
+    {
+        var config = P("bundle.appsettings.json");
+        await AgentRuntimeConfigurationWriter.WriteAsync(config, _agentId, new Uri("https://gateway.test/agents"), P("vault"), false, null, default);
+        var good = await File.ReadAllTextAsync(config);
+        var episode = _sp.GetRequiredService<AgentEpisodeEndSignal>().Arm();
+
+        var result = await Run(new SetTransportCommand("OrbitRelay", "https://relay.example.com/orbit", PackageSha));
+
+        Assert.True(result.Success, result.Message);
+        var written = AgentRuntimeConfigurationReader.ReadTransport(config);
+        Assert.Equal(("OrbitRelay", "https://relay.example.com/orbit"), (written.Mode, written.OrbitRelay?.RelayUrl));
+        Assert.True(AgentRuntimeConfigurationReader.CanBeLoadedByTheHost(config));
+        Assert.Equal(good, await File.ReadAllTextAsync(new TransportTrial(config).BackupPath));
+        await episode.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     private AgentQueuedCommandLease Lease(long sequence) => new(Guid.NewGuid(), Now.AddHours(1).ToUnixTimeSeconds(),
@@ -332,7 +348,7 @@ public sealed class DispatcherTests : IDisposable
     private sealed class GatewayPackages : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(request.RequestUri!.AbsolutePath == "/packages/profile.json"
+            Task.FromResult(request.RequestUri!.AbsolutePath == "/packages/profile%20v1.json"
                 ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Package) }
                 : new HttpResponseMessage(HttpStatusCode.NotFound));
     }

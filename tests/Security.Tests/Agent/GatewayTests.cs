@@ -25,9 +25,11 @@ public sealed class GatewayTests : IAsyncLifetime
 
     private Gateway Gateway => _app.Services.GetRequiredService<Gateway>();
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync() => StartAsync();
+
+    private async Task StartAsync(params string[] options)
     {
-        _app = GatewayApp.Build(["--Token", Token, "--StateDirectory", Path.Combine(_dir, "gateway"), "--HttpsPort", "0", "--OperatorPort", "0"]);
+        _app = GatewayApp.Build(["--Token", Token, "--StateDirectory", Path.Combine(_dir, "gateway"), "--HttpsPort", "0", "--OperatorPort", "0", .. options]);
         await _app.StartAsync();
         var https = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses
             .First(a => a.StartsWith("https:", StringComparison.Ordinal));
@@ -70,6 +72,22 @@ public sealed class GatewayTests : IAsyncLifetime
         await File.WriteAllTextAsync(Config("b"), (await File.ReadAllTextAsync(Config("a"))).Replace(VaultOf("a"), VaultOf("b")));
         var refused = await Assert.ThrowsAsync<HubException>(() => AgentCommandLine.TryRunAsync(["health-check", "--runtime-config", Config("b")], default));
         Assert.Contains("AGENT_NOT_ENROLLED", refused.Message);
+    }
+
+    [Fact]
+    public async Task Health_check_reaches_the_gateway_through_the_relay_named_at_enrollment_and_only_with_its_pin()
+    {
+        await _app.DisposeAsync();
+        await StartAsync("--RelayPort", InstallerTestSupport.FreePort().ToString());
+
+        Assert.True(await EnrollAsync(Token, "r"));
+        var transport = JsonDocument.Parse(await File.ReadAllTextAsync(Config("r"))).RootElement.GetProperty("Agent").GetProperty("Transport");
+        Assert.Equal("OrbitRelay", transport.GetProperty("Mode").GetString());
+        Assert.True(await AgentCommandLine.TryRunAsync(["health-check", "--runtime-config", Config("r")], default));
+
+        var pin = transport.GetProperty("OrbitRelay").GetProperty("TlsPinSha256").GetString()!;
+        await File.WriteAllTextAsync(Config("r"), (await File.ReadAllTextAsync(Config("r"))).Replace(pin, new string('0', 64)));
+        await Assert.ThrowsAnyAsync<Exception>(() => AgentCommandLine.TryRunAsync(["health-check", "--runtime-config", Config("r")], default));
     }
 
     private sealed class FixedHealthClient(Guid agentId) : IAgentHealthClient

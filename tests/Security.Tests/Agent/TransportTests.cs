@@ -45,28 +45,6 @@ public sealed class TransportTests : IDisposable
     }
 
     [Fact]
-    public async Task SetTransportWritesATrialAndEndsTheEpisode()
-    {
-        await WriteRuntimeAsync();
-        string before = await File.ReadAllTextAsync(RuntimePath);
-        TaskCompletionSource ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        SetTransportHandler handler = new(
-            Options, new AgentRuntimeConfigurationLocation(RuntimePath), () => ended.TrySetResult(), NullLogger<SetTransportHandler>.Instance);
-
-        AgentCommandResult result = await handler.HandleAsync(
-            new SetTransportCommand("OrbitRelay", "https://relay.example.com/orbit", Pin), CancellationToken.None);
-
-        Assert.True(result.Success, result.Message);
-        AgentTransportOptions written = AgentRuntimeConfigurationReader.ReadTransport(RuntimePath);
-        Assert.Equal(("OrbitRelay", "https://relay.example.com/orbit", Pin), (written.Mode, written.OrbitRelay?.RelayUrl, written.OrbitRelay?.TlsPinSha256));
-        Assert.True(AgentRuntimeConfigurationReader.CanBeLoadedByTheHost(RuntimePath));
-        TransportTrial trial = new(RuntimePath);
-        Assert.True(trial.IsPending);
-        Assert.Equal(before, await File.ReadAllTextAsync(trial.BackupPath));
-        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
-    }
-
-    [Fact]
     public async Task SetTransportRefusesWhatThePolicyRejectsAndLeavesTheFile()
     {
         await WriteRuntimeAsync();

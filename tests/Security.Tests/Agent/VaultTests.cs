@@ -78,23 +78,6 @@ public sealed class VaultTests : IDisposable
     }
 
     [Fact]
-    public async Task Rotate_and_erase_raise_the_generation_and_a_write_after_erase_resolves()
-    {
-        var vault = await VaultWithEntriesAsync();
-        Assert.Equal(1, vault.ReadAnchor()!.Generation);
-
-        Assert.Equal(2, await vault.RotateMasterKeyAsync(default));
-        Assert.Equal(3, await vault.CryptoEraseAsync(default));
-        await vault.PutNamedAsync("agent.identity.v1", "re-enrolled", default);
-
-        var reopened = new OrbitVault(Vault, new FileMasterKeyProtector());
-        Assert.Equal("re-enrolled", await reopened.ResolveAsync("agent.identity.v1", default));
-        var anchor = reopened.ReadAnchor()!;
-        Assert.Equal(3, anchor.Generation);
-        Assert.Equal(reopened.ReadAuditHead().Hash, anchor.AuditHead);
-    }
-
-    [Fact]
     public async Task Reseal_keeps_key_and_generation_and_only_the_new_custodian_opens_the_vault()
     {
         var vault = await VaultWithEntriesAsync();

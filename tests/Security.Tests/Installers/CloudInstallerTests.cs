@@ -1,7 +1,4 @@
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -12,6 +9,7 @@ using Agent.Installers.Kubernetes;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Xunit;
+using static Security.Tests.InstallerTestSupport;
 
 namespace Security.Tests.Installers;
 
@@ -39,7 +37,7 @@ public sealed class CloudInstallerTests
     [Fact]
     public async Task Acm_deploy_imports_signed_renews_over_its_arn_and_rolls_back()
     {
-        var vault = new MemVault { ["aws-acm-conn:shop"] = AcmConn };
+        var vault = new Vault { ["aws-acm-conn:shop"] = AcmConn };
         using var tls = new TlsEndpoint();
         var held = new Dictionary<string, (string Pem, string Key)>();
         var api = new Api((req, body) =>
@@ -63,18 +61,18 @@ public sealed class CloudInstallerTests
         var b = new TargetBinding("t", "AWS-ACM", "shop", "localhost", tls.Port);
 
         // A first deployment that fails verify deletes what it imported; the next one starts anew.
-        Assert.False((await DeployAsync(inst, b, NewCert("v0", vault), breakVerify: true)).Success);
+        Assert.False((await DeployAsync(inst, b, vault, Issue("v0"), breakVerify: true)).Success);
         Assert.Equal("CertificateManager.DeleteCertificate", Target(api.Calls[^1].Req));
         Assert.Empty(held);
-        var v1 = NewCert("v1", vault);
-        Assert.True((await DeployAsync(inst, b, v1)).Success);
+        var v1 = Issue("v1");
+        Assert.True((await DeployAsync(inst, b, vault, v1)).Success);
         // A renewal re-imports over the ARN; when it fails verify, v1 goes back over it with v1's key.
-        Assert.False((await DeployAsync(inst, b, NewCert("v2", vault), breakVerify: true)).Success);
-        Assert.Equal(v1.Thumb, await new AcmClient().GetServedThumbprintAsync("localhost", tls.Port, default));
+        Assert.False((await DeployAsync(inst, b, vault, Issue("v2"), breakVerify: true)).Success);
+        Assert.Equal(Sha256(v1), await new AcmClient().GetServedThumbprintAsync("localhost", tls.Port, default));
 
         var imports = api.Calls.Where(c => Target(c.Req) == "CertificateManager.ImportCertificate").ToList();
         Assert.Equal([null, null, "arn:aws:acm:us-east-1:1:certificate/0", "arn:aws:acm:us-east-1:1:certificate/0"], imports.Select(c => (string?)c.Body!["CertificateArn"]));
-        Assert.Equal(v1.KeyPem, Text(imports[^1].Body!["PrivateKey"]));
+        Assert.Equal(KeyPem(v1), Text(imports[^1].Body!["PrivateKey"]));
         Assert.All(api.Calls, c =>
         {
             Assert.Equal("https://acm.us-east-1.amazonaws.com/", c.Req.RequestUri!.ToString());
@@ -85,11 +83,10 @@ public sealed class CloudInstallerTests
     [Fact]
     public async Task DigitalOcean_deploy_uploads_and_points_the_https_rule_then_rollback_points_back()
     {
-        var vault = new MemVault { ["digitalocean-conn:web-lb"] = """{"ApiToken":"tok"}""" };
+        var vault = new Vault { ["digitalocean-conn:web-lb"] = """{"ApiToken":"tok"}""" };
         using var tls = new TlsEndpoint();
-        var old = NewCert("old", vault);
-        tls.Serve(old.Pem, old.KeyPem);
-        var certs = new Dictionary<string, TestCert> { ["c-old"] = old };
+        var old = Issue("old");
+        tls.Served = old;
         var uploaded = new Dictionary<string, (string Pem, string Key)>();
         var rule = new JsonObject { ["entry_protocol"] = "https", ["certificate_id"] = "c-old" };
         JsonNode Lb() => new JsonObject
@@ -110,7 +107,7 @@ public sealed class CloudInstallerTests
                 default: // PUT /v2/load_balancers/lb1
                     rule = body!["forwarding_rules"]![1]!.AsObject().DeepClone().AsObject();
                     var id = (string)rule["certificate_id"]!;
-                    var (pem, key) = id == "c-old" ? (old.Pem, old.KeyPem) : uploaded[id];
+                    var (pem, key) = id == "c-old" ? (old.ExportCertificatePem(), KeyPem(old)) : uploaded[id];
                     tls.Serve(pem, key);
                     return (200, new { });
             }
@@ -118,13 +115,13 @@ public sealed class CloudInstallerTests
         var inst = new DigitalOceanTargetInstaller(new DigitalOceanClient(api), vault);
         var b = new TargetBinding("t", "DigitalOcean", "web-lb", "localhost", tls.Port);
 
-        Assert.True((await DeployAsync(inst, b, NewCert("v1", vault))).Success);
+        Assert.True((await DeployAsync(inst, b, vault, Issue("v1"))).Success);
         var put = api.Calls.Single(c => c.Req.Method == HttpMethod.Put).Body!;
         Assert.Equal("nyc3", (string?)put["region"]);
         Assert.Equal("c0", (string?)put["forwarding_rules"]![1]!["certificate_id"]);
 
         // verify fails: the rule goes back to the certificate it had before this deploy
-        Assert.False((await DeployAsync(inst, b, NewCert("v2", vault), breakVerify: true)).Success);
+        Assert.False((await DeployAsync(inst, b, vault, Issue("v2"), breakVerify: true)).Success);
         Assert.Equal("c0", (string?)rule["certificate_id"]);
 
         // a rule with no certificate before has nothing to point back to; a foreign reference is refused
@@ -137,7 +134,7 @@ public sealed class CloudInstallerTests
     [Fact]
     public async Task Kubernetes_deploy_creates_or_replaces_the_tls_secret_and_rollback_restores_or_deletes_it()
     {
-        var vault = new MemVault { ["kubernetes-conn:web"] = K8sConn };
+        var vault = new Vault { ["kubernetes-conn:web"] = K8sConn };
         using var tls = new TlsEndpoint();
         JsonObject? secret = null;
         var api = new Api((req, body) =>
@@ -158,17 +155,17 @@ public sealed class CloudInstallerTests
         var b = new TargetBinding("t", "Kubernetes", "web", "localhost", tls.Port);
 
         // No Secret yet: PUT finds nothing, so it is created; a failed verify deletes it again.
-        Assert.False((await DeployAsync(inst, b, NewCert("v0", vault), breakVerify: true)).Success);
+        Assert.False((await DeployAsync(inst, b, vault, Issue("v0"), breakVerify: true)).Success);
         Assert.Equal(["GET", "PUT", "POST", "DELETE"], api.Calls.Select(c => c.Req.Method.Method));
         Assert.Null(secret);
 
-        var v1 = NewCert("v1", vault);
-        Assert.True((await DeployAsync(inst, b, v1)).Success);
+        var v1 = Issue("v1");
+        Assert.True((await DeployAsync(inst, b, vault, v1)).Success);
         Assert.Equal("kubernetes.io/tls", (string?)secret!["type"]);
         Assert.Equal("site-tls", (string?)secret["metadata"]!["name"]);
-        Assert.False((await DeployAsync(inst, b, NewCert("v2", vault), breakVerify: true)).Success);
-        Assert.Equal(v1.Pem, Text(secret["data"]!["tls.crt"]));
-        Assert.Equal(v1.KeyPem, Text(secret["data"]!["tls.key"]));
+        Assert.False((await DeployAsync(inst, b, vault, Issue("v2"), breakVerify: true)).Success);
+        Assert.Equal(v1.ExportCertificatePem(), Text(secret["data"]!["tls.crt"]));
+        Assert.Equal(KeyPem(v1), Text(secret["data"]!["tls.key"]));
     }
 
     [Theory]
@@ -177,7 +174,7 @@ public sealed class CloudInstallerTests
     [InlineData("Kubernetes", "kubernetes-conn:site", K8sConn, "HTTP 401")]
     public async Task Connection_test_reports_a_missing_connection_and_refused_credentials(string type, string key, string conn, string expected)
     {
-        var vault = new MemVault();
+        var vault = new Vault();
         var api = new Api((_, _) => type == "AWS-ACM"
             ? (400, new JsonObject { ["__type"] = "com.amazon.coral.service#InvalidSignatureException" })
             : (401, new JsonObject { ["message"] = "Unauthorized" }));
@@ -202,25 +199,14 @@ public sealed class CloudInstallerTests
         Assert.True(call.Method == HttpMethod.Get || Target(call) == "CertificateManager.ListCertificates");
     }
 
-    private sealed record TestCert(string Pem, string KeyPem, string KeyRef, string Thumb);
-
-    private static TestCert NewCert(string cn, MemVault vault)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=" + cn, key, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-        var keyPem = key.ExportPkcs8PrivateKeyPem();
-        vault["key:" + cn] = keyPem;
-        return new TestCert(cert.ExportCertificatePem(), keyPem, "key:" + cn, Convert.ToHexString(SHA256.HashData(cert.RawData)));
-    }
-
     /// <summary>The steps of DeployCertificateHandler: backup, install, reload, verify, rollback when verify fails.</summary>
-    private static async Task<VerifyResult> DeployAsync(ITargetInstaller inst, TargetBinding b, TestCert c, bool breakVerify = false)
+    private static async Task<VerifyResult> DeployAsync(ITargetInstaller inst, TargetBinding b, Vault vault, X509Certificate2 c, bool breakVerify = false)
     {
+        vault["key:" + Sha256(c)] = KeyPem(c);
         var backup = await inst.BackupAsync(b, default);
-        await inst.InstallAsync(b, new CertificateMaterial(c.Pem, null, c.KeyRef), default);
+        await inst.InstallAsync(b, new CertificateMaterial(c.ExportCertificatePem(), null, "key:" + Sha256(c)), default);
         await inst.ReloadAsync(b, default);
-        var verify = await inst.VerifyAsync(b, new ExpectedCertificate("", breakVerify ? "00" : c.Thumb), default);
+        var verify = await inst.VerifyAsync(b, new ExpectedCertificate("", breakVerify ? "00" : Sha256(c)), default);
         if (!verify.Success) await inst.RollbackAsync(b, backup, default);
         return verify;
     }
@@ -228,25 +214,6 @@ public sealed class CloudInstallerTests
     private static string Text(JsonNode? b64) => Encoding.UTF8.GetString(Convert.FromBase64String((string)b64!));
 
     private static string Target(HttpRequestMessage req) => req.Headers.GetValues("X-Amz-Target").Single();
-
-    private sealed class MemVault : Dictionary<string, string>, ISecretStore
-    {
-        public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct)
-        {
-            var reference = "ref:" + Count;
-            this[reference] = secretValue;
-            return Task.FromResult(reference);
-        }
-
-        public Task PutNamedAsync(string name, string value, CancellationToken ct)
-        {
-            this[name] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task<string> ResolveAsync(string secretRef, CancellationToken ct) =>
-            TryGetValue(secretRef, out var v) ? Task.FromResult(v) : throw new KeyNotFoundException(secretRef);
-    }
 
     /// <summary>The service's side of the HTTP calls, answered by the test.</summary>
     private sealed class Api(Func<HttpRequestMessage, JsonNode?, (int Status, object Body)> answer) : HttpMessageHandler
@@ -261,45 +228,5 @@ public sealed class CloudInstallerTests
             var (status, res) = answer(req, body);
             return new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(JsonSerializer.Serialize(res)) };
         }
-    }
-
-    /// <summary>A loopback TLS port serving whatever certificate the test put there last.</summary>
-    private sealed class TlsEndpoint : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private X509Certificate2? _cert;
-
-        public TlsEndpoint()
-        {
-            _listener.Start();
-            _ = AcceptAsync();
-        }
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public void Serve(string pem, string keyPem)
-        {
-            using var c = X509Certificate2.CreateFromPem(pem, keyPem);
-            _cert = X509CertificateLoader.LoadPkcs12(c.Export(X509ContentType.Pfx), null);
-        }
-
-        private async Task AcceptAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch (ObjectDisposedException) { return; }
-                catch (SocketException) { return; }
-                _ = Task.Run(async () =>
-                {
-                    using (client)
-                    await using (var ssl = new SslStream(client.GetStream()))
-                        try { await ssl.AuthenticateAsServerAsync(_cert!); } catch (IOException) { } catch (System.Security.Authentication.AuthenticationException) { }
-                });
-            }
-        }
-
-        public void Dispose() => _listener.Stop();
     }
 }

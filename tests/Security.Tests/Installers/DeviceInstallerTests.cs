@@ -1,7 +1,4 @@
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Agent.Installers.F5;
@@ -10,22 +7,23 @@ using Agent.Installers.PaloAlto;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Xunit;
+using static Security.Tests.InstallerTestSupport;
 
 namespace Security.Tests.Installers;
 
 public sealed class DeviceInstallerTests : IDisposable
 {
-    private readonly MemoryVault _vault = new();
+    private readonly Vault _vault = new();
     private readonly FakeDevice _device = new();
-    private readonly X509Certificate2 _old = NewCert("old", out _);
+    private readonly X509Certificate2 _old = Issue("old");
     private readonly X509Certificate2 _fresh;
     private readonly CertificateMaterial _material;
 
     public DeviceInstallerTests()
     {
-        _fresh = NewCert("fresh", out var keyPem);
+        _fresh = Issue("fresh");
         _material = new CertificateMaterial(_fresh.ExportCertificatePem(), null, "key:fresh");
-        _vault.PutNamedAsync("key:fresh", keyPem, default);
+        _vault["key:fresh"] = KeyPem(_fresh);
         _device.Served = _old;
     }
 
@@ -162,8 +160,7 @@ public sealed class DeviceInstallerTests : IDisposable
     [InlineData("PaloAlto")]
     public async Task Install_KeyNotMatchingTheCertificate_NothingReachesTheDevice(string type)
     {
-        NewCert("other", out var otherKey);
-        await _vault.PutNamedAsync("key:other", otherKey, default);
+        _vault["key:other"] = KeyPem(Issue("other"));
 
         await Assert.ThrowsAnyAsync<Exception>(() => Installer(type).InstallAsync(Binding(type), _material with { PrivateKeyLocationRef = "key:other" }, default));
         Assert.Empty(_device.Calls);
@@ -199,31 +196,12 @@ public sealed class DeviceInstallerTests : IDisposable
     {
         var binding = Binding(type);
         var backup = await installer.BackupAsync(binding, default);
-        Assert.Equal(Thumb(_old), backup.PreviousThumbprint);
+        Assert.Equal(Sha256(_old), backup.PreviousThumbprint);
         await installer.InstallAsync(binding, _material, default);
         await installer.ReloadAsync(binding, default);
-        var verify = await installer.VerifyAsync(binding, new ExpectedCertificate("", Thumb(_fresh)), default);
+        var verify = await installer.VerifyAsync(binding, new ExpectedCertificate("", Sha256(_fresh)), default);
         Assert.True(verify.Success, verify.Error);
         return backup;
-    }
-
-    private static string Thumb(X509Certificate2 c) => Convert.ToHexString(SHA256.HashData(c.RawData));
-
-    private static X509Certificate2 NewCert(string cn, out string keyPem)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        keyPem = key.ExportPkcs8PrivateKeyPem();
-        var req = new CertificateRequest("CN=" + cn, key, HashAlgorithmName.SHA256);
-        return req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    private sealed class MemoryVault : ISecretStore
-    {
-        private readonly Dictionary<string, string> _items = new();
-        public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct) => throw new NotSupportedException();
-        public Task PutNamedAsync(string name, string value, CancellationToken ct) { _items[name] = value; return Task.CompletedTask; }
-        public Task<string> ResolveAsync(string secretRef, CancellationToken ct) =>
-            _items.TryGetValue(secretRef, out var v) ? Task.FromResult(v) : throw new KeyNotFoundException(secretRef);
     }
 
     /// <summary>
@@ -232,29 +210,11 @@ public sealed class DeviceInstallerTests : IDisposable
     /// </summary>
     private sealed class FakeDevice : HttpMessageHandler
     {
-        private readonly TcpListener _tls = new(IPAddress.Loopback, 0);
+        private readonly TlsEndpoint _tls = new();
         public readonly List<(string Method, string Url, string Body, byte[] Bytes, string? Auth, string? ContentRange)> Calls = new();
         public Func<HttpRequestMessage, string, (int Status, string Body)> Answer = (_, _) => (500, "");
-        public X509Certificate2 Served = null!;
-        public int Port => ((IPEndPoint)_tls.LocalEndpoint).Port;
-
-        public FakeDevice()
-        {
-            _tls.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var client = await _tls.AcceptTcpClientAsync();
-                    _ = Task.Run(async () =>
-                    {
-                        using (client)
-                        await using (var ssl = new SslStream(client.GetStream()))
-                            await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificateContext = SslStreamCertificateContext.Create(Served, null) });
-                    });
-                }
-            });
-        }
+        public X509Certificate2? Served { get => _tls.Served; set => _tls.Served = value; }
+        public int Port => _tls.Port;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -273,7 +233,7 @@ public sealed class DeviceInstallerTests : IDisposable
 
         protected override void Dispose(bool disposing)
         {
-            _tls.Stop();
+            _tls.Dispose();
             base.Dispose(disposing);
         }
     }

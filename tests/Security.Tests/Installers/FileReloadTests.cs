@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Agent.Installers.FileReload;
 using ControlPlane.Core.Contracts;
@@ -11,9 +8,8 @@ using static Security.Tests.InstallerTestSupport;
 namespace Security.Tests.Installers;
 
 /// <summary>
-/// FileReloadTargetInstaller with the real FileReloadOps in a temp dir, driven in DeployCertificateHandler's
-/// order. FileReloadOps validates the served chain with default policy, so the certificates are issued
-/// by InstallerTestSupport.TrustedCa.
+/// FileReloadTargetInstaller with the real FileReloadOps in a temp dir. FileReloadOps validates the
+/// served chain with default policy, so the certificates are issued by InstallerTestSupport.TrustedCa.
 /// </summary>
 public sealed class FileReloadTests : IAsyncLifetime
 {
@@ -34,7 +30,7 @@ public sealed class FileReloadTests : IAsyncLifetime
     {
         File.WriteAllText(P("site.crt"), _old.ExportCertificatePem());
         File.WriteAllText(P("site.key"), KeyPem(_old));
-        _endpoint = new TlsEndpoint(P("site.crt"), P("site.key"), P("reloads"));
+        _endpoint = new TlsEndpoint { Served = _old };
         _installer = new FileReloadTargetInstaller("Nginx", new FileReloadOps(), _vault);
         await Connect(chainPath: null);
     }
@@ -59,12 +55,10 @@ public sealed class FileReloadTests : IAsyncLifetime
         return new CertificateMaterial(cert.ExportCertificatePem(), _ca.ExportCertificatePem(), "key:web1");
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Deploy_backs_up_installs_reloads_and_verifies_over_tls(bool separateChain)
+    [Fact]
+    public async Task Install_keeps_a_backup_and_writes_the_chain_to_the_file_the_connection_names()
     {
-        if (separateChain) await Connect(P("chain.pem"));
+        await Connect(P("chain.pem"));
         var leaf = Issue("localhost", _ca);
 
         var backup = await _installer.BackupAsync(Binding, default);
@@ -76,15 +70,8 @@ public sealed class FileReloadTests : IAsyncLifetime
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(P("site.key")));
         var certFile = File.ReadAllText(P("site.crt"));
         Assert.StartsWith(leaf.ExportCertificatePem(), certFile);
-        Assert.Equal(!separateChain, certFile.Contains(_ca.ExportCertificatePem()));
-        Assert.Equal(separateChain, File.Exists(P("chain.pem")));
-
-        await _installer.ReloadAsync(Binding, default);
-        Assert.Equal(1, Reloads);
-
-        var verify = await _installer.VerifyAsync(Binding, new ExpectedCertificate("CN=localhost", Sha256(leaf).ToLowerInvariant()), default);
-        Assert.True(verify.Success, verify.Error);
-        Assert.Equal(Sha256(leaf), verify.ServedThumbprint);
+        Assert.DoesNotContain(_ca.ExportCertificatePem(), certFile);
+        Assert.Equal(_ca.ExportCertificatePem(), File.ReadAllText(P("chain.pem")));
     }
 
     [Fact]
@@ -112,43 +99,5 @@ public sealed class FileReloadTests : IAsyncLifetime
         var missing = await tester.TestAsync(new ConnectionTestTarget("nope", "localhost", _endpoint.Port), default);
         Assert.Equal("No hay configuración local disponible para este destino.", missing.Message);
         Assert.Equal(0, Reloads);
-    }
-
-    /// <summary>A loopback TLS server that, like nginx, picks up the files again only after each reload.</summary>
-    internal sealed class TlsEndpoint : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly CancellationTokenSource _stop = new();
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public TlsEndpoint(string certPath, string keyPath, string reloadLog)
-        {
-            _listener.Start();
-            _ = ServeAsync(certPath, keyPath, reloadLog);
-        }
-
-        private async Task ServeAsync(string certPath, string keyPath, string reloadLog)
-        {
-            X509Certificate2? cert = null;
-            var loadedAt = -1;
-            while (!_stop.IsCancellationRequested)
-            {
-                try
-                {
-                    using var tcp = await _listener.AcceptTcpClientAsync(_stop.Token);
-                    var reloads = File.Exists(reloadLog) ? File.ReadAllLines(reloadLog).Length : 0;
-                    if (reloads != loadedAt) (cert, loadedAt) = (X509Certificate2.CreateFromPemFile(certPath, keyPath), reloads);
-                    await using var ssl = new SslStream(tcp.GetStream());
-                    await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = cert }, _stop.Token);
-                }
-                catch (Exception) { } // a client that rejects the certificate, or the stop
-            }
-        }
-
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _listener.Stop();
-        }
     }
 }

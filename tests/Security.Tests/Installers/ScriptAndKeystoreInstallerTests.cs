@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Agent.Installers.Generic;
@@ -8,6 +6,7 @@ using Agent.Installers.Tomcat;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Xunit;
+using static Security.Tests.InstallerTestSupport;
 
 namespace Security.Tests.Installers;
 
@@ -56,11 +55,11 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
               *) exit 3 ;;
             esac
             """);
-        _vault.Put("generic-conn:web", $$"""{"command":"/bin/sh","args":["{{_dir}}/deploy.sh","{{_dir}}"]}""");
+        _vault["generic-conn:web"] = $$"""{"command":"/bin/sh","args":["{{_dir}}/deploy.sh","{{_dir}}"]}""";
         var inst = new GenericScriptTargetInstaller(new GenericScriptOps(), _vault);
         var old = await DeployThenFailAsync(inst);
         Assert.Equal(old, Thumb(Path.Combine(_dir, "live.pem")));
-        _vault.Put("generic-conn:web", """{"command":"/bin/false","args":[]}""");
+        _vault["generic-conn:web"] = """{"command":"/bin/false","args":[]}""";
         await Assert.ThrowsAsync<InvalidOperationException>(() => inst.ReloadAsync(Binding("Generic"), default));
     }
 
@@ -68,7 +67,7 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
     public async Task Tomcat_keystore_is_replaced_and_put_back_on_failed_verify()
     {
         var ks = Path.Combine(_dir, "keystore.p12");
-        _vault.Put("tomcat-conn:web", $$"""{"KeystorePath":"{{ks}}","KeystorePassword":"changeit","ReloadCommand":"openssl pkcs12 -in {{ks}} -passin pass:changeit -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""");
+        _vault["tomcat-conn:web"] = $$"""{"KeystorePath":"{{ks}}","KeystorePassword":"changeit","ReloadCommand":"openssl pkcs12 -in {{ks}} -passin pass:changeit -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""";
         var inst = new TomcatTargetInstaller(new TomcatKeystoreOps(), _vault);
         var old = await DeployThenFailAsync(inst);
         Assert.Equal(old, new TomcatKeystoreOps().ReadThumbprint(ks, "changeit"));
@@ -79,7 +78,7 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
     public async Task Oracle_wallet_is_replaced_and_put_back_on_failed_verify()
     {
         var wallet = Path.Combine(_dir, "ewallet.p12");
-        _vault.Put("oracle-conn:web", $$"""{"walletPath":"{{_dir}}","reloadCommand":"openssl pkcs12 -in {{wallet}} -passin pass: -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""");
+        _vault["oracle-conn:web"] = $$"""{"walletPath":"{{_dir}}","reloadCommand":"openssl pkcs12 -in {{wallet}} -passin pass: -nodes -clcerts -out {{_dir}}/live.pem && sh {{_dir}}/restart.sh {{_dir}}/live.pem"}""";
         var inst = new OracleWalletTargetInstaller(new OracleWalletOps(), _vault);
         var old = await DeployThenFailAsync(inst);
         Assert.Equal(old, new OracleWalletOps().ReadThumbprint(wallet, ""));
@@ -94,10 +93,11 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
     private async Task<string> DeployThenFailAsync(ITargetInstaller inst)
     {
         var b = Binding(inst.TargetType);
-        var (firstPem, firstKey, first) = NewCert("first");
-        var (secondPem, secondKey, _) = NewCert("second");
-        _vault.Put("key:first", firstKey);
-        _vault.Put("key:second", secondKey);
+        using var firstCert = Issue("first");
+        using var secondCert = Issue("second");
+        var (firstPem, first) = (firstCert.ExportCertificatePem(), Sha256(firstCert));
+        _vault["key:first"] = KeyPem(firstCert);
+        _vault["key:second"] = KeyPem(secondCert);
 
         var backup = await inst.BackupAsync(b, default);
         Assert.Null(backup.PreviousThumbprint);
@@ -107,9 +107,9 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
 
         backup = await inst.BackupAsync(b, default);
         Assert.Equal(first, backup.PreviousThumbprint);
-        await inst.InstallAsync(b, new CertificateMaterial(secondPem, firstPem, "key:second"), default);
+        await inst.InstallAsync(b, new CertificateMaterial(secondCert.ExportCertificatePem(), firstPem, "key:second"), default);
         await inst.ReloadAsync(b, default);
-        var verify = await inst.VerifyAsync(b, new ExpectedCertificate("CN=other", NewCert("other").Sha256), default);
+        var verify = await inst.VerifyAsync(b, new ExpectedCertificate("CN=other", Sha256(Issue("other"))), default);
         Assert.False(verify.Success);
         Assert.NotEqual(first, verify.ServedThumbprint);
 
@@ -120,31 +120,6 @@ public sealed class ScriptAndKeystoreInstallerTests : IDisposable
 
     private TargetBinding Binding(string type) => new("t1", type, "web", "localhost", _port);
 
-    internal static (string CertPem, string KeyPem, string Sha256) NewCert(string cn)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=" + cn, key, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        return (cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem(), Convert.ToHexString(SHA256.HashData(cert.RawData)));
-    }
-
     private static string Thumb(string pemFile)
         => Convert.ToHexString(SHA256.HashData(X509Certificate2.CreateFromPemFile(pemFile).RawData));
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-    }
-
-    internal sealed class Vault : ISecretStore
-    {
-        private readonly Dictionary<string, string> _items = new();
-        public void Put(string name, string value) => _items[name] = value;
-        public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct) { Put(logicalName, secretValue); return Task.FromResult(logicalName); }
-        public Task PutNamedAsync(string name, string value, CancellationToken ct) { Put(name, value); return Task.CompletedTask; }
-        public Task<string> ResolveAsync(string secretRef, CancellationToken ct)
-            => _items.TryGetValue(secretRef, out var v) ? Task.FromResult(v) : throw new KeyNotFoundException(secretRef);
-    }
 }

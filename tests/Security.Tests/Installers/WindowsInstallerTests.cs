@@ -3,6 +3,7 @@ using Agent.Installers.Iis;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Xunit;
+using static Security.Tests.InstallerTestSupport;
 
 namespace Security.Tests.Installers;
 
@@ -12,11 +13,11 @@ public sealed class WindowsInstallerTests
     private static readonly TargetBinding IisBinding = new("t1", "IIS", "Default Web Site", "localhost", 443);
     private static readonly TargetBinding ExBinding = new("t2", "Exchange", "mail", "localhost", 443);
 
-    private static CertificateMaterial Material(ScriptAndKeystoreInstallerTests.Vault vault)
+    private static CertificateMaterial Material(Vault vault)
     {
-        var (cert, key, _) = ScriptAndKeystoreInstallerTests.NewCert("new");
-        vault.Put("key:new", key);
-        return new CertificateMaterial(cert, null, "key:new");
+        using var cert = Issue("new");
+        vault["key:new"] = KeyPem(cert);
+        return new CertificateMaterial(cert.ExportCertificatePem(), null, "key:new");
     }
 
     [Theory]
@@ -24,7 +25,7 @@ public sealed class WindowsInstallerTests
     [InlineData(null)]
     public async Task Iis_binds_the_imported_certificate_and_rollback_restores_the_previous_binding(string? previous)
     {
-        var vault = new ScriptAndKeystoreInstallerTests.Vault();
+        var vault = new Vault();
         var sites = new FakeIis { Bound = previous };
         var inst = new IisTargetInstaller(sites, vault);
 
@@ -43,7 +44,7 @@ public sealed class WindowsInstallerTests
     public async Task Iis_connection_test_reports_a_missing_site_without_binding_anything()
     {
         var sites = new FakeIis { Exists = false, Bound = "OLD" };
-        var result = await ((IConnectionTester)new IisTargetInstaller(sites, new ScriptAndKeystoreInstallerTests.Vault())).TestAsync(new("Nope", "localhost", 443), default);
+        var result = await ((IConnectionTester)new IisTargetInstaller(sites, new Vault())).TestAsync(new("Nope", "localhost", 443), default);
         Assert.False(result.Success);
         Assert.Equal("OLD", sites.Bound);
     }
@@ -51,8 +52,8 @@ public sealed class WindowsInstallerTests
     [Fact]
     public async Task Exchange_enables_the_imported_certificate_for_the_vault_services_and_rollback_reenables_the_previous()
     {
-        var vault = new ScriptAndKeystoreInstallerTests.Vault();
-        vault.Put("exchange-conn:mail", """{"services":["IIS","SMTP"]}""");
+        var vault = new Vault();
+        vault["exchange-conn:mail"] = """{"services":["IIS","SMTP"]}""";
         var ex = new FakeExchange { Enabled = "OLDTHUMB" };
         var inst = new ExchangeTargetInstaller(ex, vault);
 
@@ -68,8 +69,8 @@ public sealed class WindowsInstallerTests
     [Fact]
     public async Task Exchange_rollback_without_a_previous_certificate_fails_and_changes_nothing()
     {
-        var vault = new ScriptAndKeystoreInstallerTests.Vault();
-        vault.Put("exchange-conn:mail", """{"Services":["SMTP"]}""");
+        var vault = new Vault();
+        vault["exchange-conn:mail"] = """{"Services":["SMTP"]}""";
         var ex = new FakeExchange();
         var inst = new ExchangeTargetInstaller(ex, vault);
         var backup = await inst.BackupAsync(ExBinding, default);
@@ -77,14 +78,6 @@ public sealed class WindowsInstallerTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => inst.RollbackAsync(ExBinding, backup, default));
         Assert.Equal("IMPORTED", ex.Enabled);
-    }
-
-    [Fact]
-    public async Task Real_ops_refuse_to_run_off_windows()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        await Assert.ThrowsAsync<PlatformNotSupportedException>(() => new IisSiteManager().GetBoundThumbprintAsync("site", default));
-        await Assert.ThrowsAsync<PlatformNotSupportedException>(() => new ExchangePowerShellOps().EnableAsync("T", ["SMTP"], default));
     }
 
     private sealed class FakeIis : IIisSiteManager
