@@ -85,7 +85,7 @@ public sealed class IisSiteManager : IIisSiteManager
         psi.Environment["CLM_IIS_SITE"] = siteName;
         psi.Environment["CLM_IIS_THUMB"] = thumbprint ?? "";
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
-        await proc.StandardInput.WriteAsync(script);
+        await proc.StandardInput.WriteAsync("& {\n" + script + "\n}\n\n");
         proc.StandardInput.Close();
         var stdout = proc.StandardOutput.ReadToEndAsync(ct);
         var stderr = await proc.StandardError.ReadToEndAsync(ct);

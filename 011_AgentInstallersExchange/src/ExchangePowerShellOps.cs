@@ -72,7 +72,7 @@ public sealed class ExchangePowerShellOps : IExchangePowerShellOps
         psi.Environment["CLM_EX_SERVICES"] = string.Join(',', services);
         foreach (var (k, v) in env) psi.Environment[k] = v;
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
-        await proc.StandardInput.WriteAsync(script);
+        await proc.StandardInput.WriteAsync("& {\n" + script + "\n}\n\n");
         proc.StandardInput.Close();
         var stdout = proc.StandardOutput.ReadToEndAsync(ct);
         var stderr = await proc.StandardError.ReadToEndAsync(ct);

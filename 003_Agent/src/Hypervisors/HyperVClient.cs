@@ -49,7 +49,7 @@ public sealed class HyperVClient : IHypervisorClient
         psi.Environment["DORLAVEX_HV_PASS"] = conn.Password;
 
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
-        await proc.StandardInput.WriteAsync(Script);
+        await proc.StandardInput.WriteAsync("& {\n" + Script + "\n}\n\n");
         // Closing stdin ends the script input; otherwise powershell.exe keeps waiting for more.
         proc.StandardInput.Close();
 
