@@ -43,7 +43,10 @@ public sealed class CiscoIosNetconfClient : ICiscoIosNetconfClient
                       System.Security.SecurityElement.Escape(cli.ToString()) +
                     "</cli-config-data-block></config>" +
                   "</edit-config></rpc>");
-            netconf.SendReceiveRpc(doc);
+            var reply = netconf.SendReceiveRpc(doc);
+            // A refused import comes back as an rpc-error in the reply, not as an SSH.NET exception.
+            if (reply.GetElementsByTagName("rpc-error", "*").Count > 0)
+                throw new InvalidOperationException(reply.GetElementsByTagName("error-message", "*")[0]?.InnerText ?? reply.OuterXml);
         }
         finally
         {

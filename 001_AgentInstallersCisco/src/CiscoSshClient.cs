@@ -2,16 +2,23 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using Renci.SshNet;
 
 namespace Agent.Installers.Cisco;
 
 /// <summary>
-/// Drives the ASA CLI through an interactive shell, writing lines without reading any prompts back.
+/// Drives the ASA CLI through an interactive shell, reading the device's answer to each line.
 /// </summary>
 public sealed class CiscoSshClient : ICiscoSshClient
 {
-    public async Task ImportPkcs12Async(CiscoConnection conn, string trustpoint, string pkcs12Base64,
+    private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(30);
+    // The device waits for input at its prompt ("asa# ", "asa(config)# "), the enable password's or
+    // the paste's.
+    private static readonly Regex Waiting = new(@"([>#]|Password:) \z|on a line by itself:\s*\z");
+    private static readonly Regex Refusal = new(@"(Invalid password|ERROR: |% Invalid input)[^\r\n]*");
+
+    public Task ImportPkcs12Async(CiscoConnection conn, string trustpoint, string pkcs12Base64,
         string passphrase, CancellationToken ct)
     {
         EnsureCliToken(trustpoint, nameof(trustpoint));
@@ -20,9 +27,22 @@ public sealed class CiscoSshClient : ICiscoSshClient
         client.Connect();
         try
         {
-            // The shell's dimensions and buffer sizes are fixed values; the output is never read.
+            // The shell's dimensions and buffer sizes are fixed values.
             using var shell = client.CreateShellStream("clm", 200, 50, 1600, 1200, 8192);
-            void Send(string line) => shell.WriteLine(line);
+            string Answer() => shell.Expect(Waiting, AnswerTimeout)
+                ?? throw new TimeoutException($"The device did not answer within {AnswerTimeout.TotalSeconds} s.");
+            // Throws with the device's line when it refuses, or when the answer lacks the expected text.
+            void Send(string line, string? expected = null)
+            {
+                ct.ThrowIfCancellationRequested();
+                shell.WriteLine(line);
+                var answer = Answer();
+                var refusal = Refusal.Match(answer);
+                if (refusal.Success) throw new InvalidOperationException(refusal.Value);
+                if (expected is not null && !answer.Contains(expected))
+                    throw new InvalidOperationException($"The device did not answer \"{expected}\": {answer.Trim()}");
+            }
+            Answer(); // the login banner, up to the first prompt
             Send("enable");
             // Falls back to the login password when no separate enable password is set.
             Send(conn.EnablePassword ?? conn.Password);
@@ -31,18 +51,18 @@ public sealed class CiscoSshClient : ICiscoSshClient
             Send("enrollment terminal");
             Send("exit");
             Send($"crypto ca import {trustpoint} pkcs12 {passphrase}");
-            // The base64 is pasted in 64-character lines, and "quit" ends the paste.
-            foreach (var chunk in Chunk(pkcs12Base64, 64)) Send(chunk);
-            Send("quit");
+            // The base64 is pasted in 64-character lines, which get no prompt, and "quit" ends the
+            // paste.
+            foreach (var chunk in Chunk(pkcs12Base64, 64)) shell.WriteLine(chunk);
+            Send("quit", "Import PKCS12 operation completed successfully");
             Send("end");
-            Send("write memory");
-            // Gives the device a short window to take the last lines before the disconnect below.
-            await Task.Delay(500, ct);
+            Send("write memory", "[OK]");
         }
         finally
         {
             client.Disconnect();
         }
+        return Task.CompletedTask;
     }
 
     private static void EnsureCliToken(string? value, string name)
