@@ -57,10 +57,12 @@ public sealed class IisSiteManager : IIisSiteManager
         return cert.Thumbprint;
     }
 
+    // AddSslCertificate fails (0x800700B7) while the endpoint holds a certificate, so the bound one goes first.
     public Task BindAsync(string siteName, string? storeThumbprint, CancellationToken ct)
         => RunAsync(Prelude + """
             if (-not $b) { throw 'El sitio no tiene binding https.' }
-            if ($env:CLM_IIS_THUMB) { $b.AddSslCertificate($env:CLM_IIS_THUMB, 'My') } else { $b.RemoveSslCertificate() }
+            if ($b.certificateHash) { $b.RemoveSslCertificate() }
+            if ($env:CLM_IIS_THUMB) { $b.AddSslCertificate($env:CLM_IIS_THUMB, 'My') }
             """, siteName, storeThumbprint, ct);
 
     public async Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct)
