@@ -148,7 +148,7 @@ builder.Services.AddSingleton(_ =>
     // The staging tree is a sibling of the vault: a vault at /opt/agent/vault stages into
     // /opt/agent/reprofile-staging. The base directory is used only when the vault path has no
     // parent, such as a root path.
-    var agentRoot = Path.GetDirectoryName(Path.GetFullPath(agentOptions.VaultDirectory)) ?? AppContext.BaseDirectory;
+    var agentRoot = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(agentOptions.VaultDirectory))) ?? AppContext.BaseDirectory;
     return new ReprofileStagingOptions(Path.Combine(agentRoot, "reprofile-staging"));
 });
 builder.Services.AddSingleton<ReprofilePackageStager>();

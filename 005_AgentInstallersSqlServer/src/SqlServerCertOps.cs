@@ -95,12 +95,11 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
     {
         EnsureWindows();
         using var sc = new ServiceController(serviceName);
-        // Si está corriendo, parar y esperar; si está stopped/stop-pending, ir al start.
+        // Si está corriendo, parar; en stop-pending no se pide otro stop. En ambos casos esperar
+        // a Stopped antes del start.
         if (sc.Status is not (ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending))
-        {
             sc.Stop();
-            await WaitForStatusAsync(sc, ServiceControllerStatus.Stopped, ct);
-        }
+        await WaitForStatusAsync(sc, ServiceControllerStatus.Stopped, ct);
         sc.Start();
         await WaitForStatusAsync(sc, ServiceControllerStatus.Running, ct);
     }

@@ -172,7 +172,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
     {
         if (OperatingSystem.IsWindows())
         {
-            Directory.CreateDirectory(vaultDirectory);
+            VaultFileSecurity.Restrict(Directory.CreateDirectory(vaultDirectory));
             return;
         }
         Directory.CreateDirectory(vaultDirectory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);

@@ -20,9 +20,8 @@ public sealed class DpapiSecretStore : ISecretStore
 
     public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct)
     {
-        // Unlike the AES-GCM store, this creates the directory with default permissions and does
-        // not check the cancellation token.
-        Directory.CreateDirectory(vaultDirectory);
+        // Unlike the AES-GCM store, this does not check the cancellation token.
+        VaultFileSecurity.Restrict(Directory.CreateDirectory(vaultDirectory));
         var fileName = Guid.NewGuid().ToString("N");
         Protect(fileName, secretValue);
         return Task.FromResult(RefPrefix + fileName);
@@ -34,7 +33,7 @@ public sealed class DpapiSecretStore : ISecretStore
     /// </summary>
     public Task PutNamedAsync(string name, string value, CancellationToken ct)
     {
-        Directory.CreateDirectory(vaultDirectory);
+        VaultFileSecurity.Restrict(Directory.CreateDirectory(vaultDirectory));
         Protect(NamedFile(name), value);
         return Task.CompletedTask;
     }
@@ -58,7 +57,7 @@ public sealed class DpapiSecretStore : ISecretStore
             throw new PlatformNotSupportedException("DPAPI agent vault is only available on Windows.");
         var plaintext = Encoding.UTF8.GetBytes(value);
         // No entropy is passed here, unlike DpapiMasterKeyProtector, so these blobs open with
-        // plain machine-scope DPAPI.
+        // plain machine-scope DPAPI; the vault directory's DACL keeps other accounts from the files.
         var protectedBytes = ProtectedData.Protect(plaintext, null, DataProtectionScope.LocalMachine);
         var path = SafePath(fileName);
         // The temp file shares the vault directory so the move stays on one volume and replaces

@@ -242,6 +242,7 @@ public sealed class VaultAuditLog
             var root = document.RootElement;
             var hash = root.GetProperty("h").GetString() ?? throw new CryptographicException("h ausente.");
             if (hash.Length != HashSizeBytes * 2) throw new CryptographicException("El hash de un registro de auditoría tiene una longitud inválida.");
+            if (!hash.All(char.IsAsciiHexDigit)) throw new CryptographicException("El hash de un registro de auditoría no es hexadecimal.");
 
             return (new Entry(
                 root.GetProperty("seq").GetInt64(),

@@ -19,7 +19,7 @@ namespace Agent.Diagnostics {
         public static AgentFileLogOptions BesideState(string vaultDirectory) {
             // For example, a vault at /var/agent/vault gives /var/agent/logs; a root path has no
             // parent and falls back to the application directory.
-            string normalized = Path.GetFullPath(vaultDirectory);
+            string normalized = Path.TrimEndingDirectorySeparator(Path.GetFullPath(vaultDirectory));
             string baseDirectory = Path.GetDirectoryName(normalized) ?? AppContext.BaseDirectory;
             return new AgentFileLogOptions(Path.Combine(baseDirectory, "logs"));
         }

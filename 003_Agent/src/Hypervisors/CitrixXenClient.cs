@@ -59,7 +59,7 @@ public sealed class CitrixXenClient : IHypervisorClient
                     if (gmRef is not null && gmRef != "OpaqueRef:NULL")
                     {
                         // This is one extra round trip per VM. Its failures come back as nulls, so
-                        // one bad record never aborts the whole listing.
+                        // one bad record never aborts the whole listing; a cancellation still does.
                         var info = await TryGetGuestMetricsAsync(http, session, gmRef, ct);
                         ip = info.Ip;
                         os = info.Os;
@@ -107,7 +107,7 @@ public sealed class CitrixXenClient : IHypervisorClient
 
             return (ip, os);
         }
-        catch { return (null, null); }
+        catch when (!ct.IsCancellationRequested) { return (null, null); }
     }
 
     static async Task<JsonElement> CallAsync(HttpClient http, string method, CancellationToken ct, params object[] args)

@@ -49,6 +49,9 @@ public sealed class HyperVClient : IHypervisorClient
         psi.Environment["DORLAVEX_HV_PASS"] = conn.Password;
 
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
+        // Cancelling ends powershell.exe too, so no Get-VM outlives the call with the credentials
+        // in its environment; a process that already exited is left as it is.
+        using var kill = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
         await proc.StandardInput.WriteAsync("& {\n" + Script + "\n}\n\n");
         // Closing stdin ends the script input; otherwise powershell.exe keeps waiting for more.
         proc.StandardInput.Close();

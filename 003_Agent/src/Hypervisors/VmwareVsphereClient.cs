@@ -60,7 +60,7 @@ public sealed class VmwareVsphereClient : IHypervisorClient
                 if (string.IsNullOrEmpty(name)) continue;
                 string? powerState = el.TryGetProperty("power_state", out var ps) ? ps.GetString() : null;
                 // IP/guest: endpoint REST de guest por VM, sólo para VMs encendidas;
-                // cualquier fallo/ausencia deja los campos en null.
+                // cualquier fallo/ausencia, salvo la cancelación, deja los campos en null.
                 string? ip = null, guestName = null;
                 // Guest identity is only asked for when the state is exactly "POWERED_ON" and a
                 // string vm id is present, giving one extra request per running VM.
@@ -114,12 +114,12 @@ public sealed class VmwareVsphereClient : IHypervisorClient
 
     /// <summary>Guest identity por VM: IP principal (ip_address) y nombre de guest
     /// (full_name.default_message, o en su defecto name).
-    /// Cualquier fallo/ausencia → (null, null): todo es tolerante.</summary>
+    /// Cualquier fallo/ausencia → (null, null), salvo la cancelación.</summary>
     private static async Task<(string? Ip, string? GuestName)> TryGetGuestIdentityAsync(
         HttpClient http, string sessionId, string vmId, CancellationToken ct)
     {
-        // Every failure, including a parse error, yields (null, null), so one bad VM never stops
-        // the list.
+        // Every failure but a cancellation, including a parse error, yields (null, null), so one
+        // bad VM never stops the list.
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
@@ -143,6 +143,6 @@ public sealed class VmwareVsphereClient : IHypervisorClient
                 guestName = name.GetString();
             return (ip, guestName);
         }
-        catch { return (null, null); } // tolerante: nunca rompe la enumeración
+        catch when (!ct.IsCancellationRequested) { return (null, null); } // tolerante: sólo la cancelación rompe la enumeración
     }
 }

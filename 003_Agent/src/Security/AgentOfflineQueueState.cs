@@ -128,12 +128,21 @@ public sealed class AgentOfflineQueueStore
         finally { gate.Release(); }
     }
 
-    public async Task<AgentQueuedCommandLease?> GetNextInboxAsync(CancellationToken ct)
+    public async Task<AgentQueuedCommandLease?> GetNextInboxAsync(DateTimeOffset now, CancellationToken ct)
     {
         await gate.WaitAsync(ct);
         try
         {
             var state = await LoadAsync(ct);
+            // A lease past its queue expiry is dropped unrun: the server refuses its result as stale
+            // and delivers the command again under a new lease.
+            var expired = state.Inbox.Where(x => x.Lease.QueueExpiresAtUnixSeconds < now.ToUnixTimeSeconds()).ToList();
+            foreach (var item in expired)
+            {
+                state.Inbox.Remove(item);
+                AddEvent(state, now, item.Lease.Command.MessageId, "COMMAND_QUEUE_EXPIRED");
+            }
+            if (expired.Count > 0) await SaveAsync(state, ct);
             // Commands run in ascending Sequence order, whatever order they arrived in.
             return state.Inbox.OrderBy(x => x.Lease.Command.Sequence).FirstOrDefault()?.Lease;
         }
@@ -296,7 +305,7 @@ public sealed class AgentOfflineQueueSynchronizer
         // are still delivered.
         var clockSafe = await store.ObserveClockAsync(now, ct);
         if (clockSafe)
-        while (await store.GetNextInboxAsync(ct) is { } lease)
+        while (await store.GetNextInboxAsync(DateTimeOffset.UtcNow, ct) is { } lease)
         {
             // The command runs before its result is stored; a failure between the two leaves the
             // lease in the inbox, so it runs again on the next pass.

@@ -325,9 +325,11 @@ public sealed class DispatcherTests : IDisposable
     {
         var store = new AgentOfflineQueueStore(_vault, new AgentOfflineQueueClientOptions());
         var (first, second) = (Lease(1), Lease(2));
-        await store.AddInboxAsync(new(Batch, [second, first]), Now, default);
+        var expired = Lease(0) with { QueueExpiresAtUnixSeconds = Now.AddMinutes(-1).ToUnixTimeSeconds() };
+        await store.AddInboxAsync(new(Batch, [second, first, expired]), Now, default);
         await store.AddInboxAsync(new(Batch, [first]), Now, default);
-        Assert.Equal(first.LeaseId, (await store.GetNextInboxAsync(default))!.LeaseId);
+        // The lease past its queue expiry is dropped, not run.
+        Assert.Equal(first.LeaseId, (await store.GetNextInboxAsync(Now, default))!.LeaseId);
 
         var unbound = await Assert.ThrowsAsync<AgentMessageProtocolException>(
             () => store.MoveToOutboxAsync(first.LeaseId, ResultFor(second.Command), Now, default));
@@ -335,7 +337,7 @@ public sealed class DispatcherTests : IDisposable
         await store.MoveToOutboxAsync(first.LeaseId, ResultFor(first.Command), Now, default);
         // Redelivered while its result waits for delivery: not queued to run again.
         await store.AddInboxAsync(new(Batch, [first]), Now, default);
-        Assert.Equal(second.LeaseId, (await store.GetNextInboxAsync(default))!.LeaseId);
+        Assert.Equal(second.LeaseId, (await store.GetNextInboxAsync(Now, default))!.LeaseId);
         Assert.Equal(first.LeaseId, Assert.Single(await store.GetOutboxAsync(default)).LeaseId);
         Assert.Equal(998, await store.AvailableSlotsAsync(default));
 
