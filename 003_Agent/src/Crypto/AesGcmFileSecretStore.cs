@@ -212,7 +212,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
 
     private string SafePath(string fileName)
     {
-        var baseDir = Path.GetFullPath(vaultDirectory);
+        var baseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(vaultDirectory));
         var full = Path.GetFullPath(Path.Combine(baseDir, fileName));
         // The separator suffix stops a sibling such as "vault-other" from passing as inside
         // "vault".

@@ -96,7 +96,7 @@ public sealed class DpapiSecretStore : ISecretStore
 
     private string SafePath(string fileName)
     {
-        var baseDir = Path.GetFullPath(vaultDirectory);
+        var baseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(vaultDirectory));
         var full = Path.GetFullPath(Path.Combine(baseDir, fileName));
         if (full != baseDir && !full.StartsWith(baseDir + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             throw new UnauthorizedAccessException("Secret reference escapes the vault directory.");
